@@ -63,8 +63,8 @@ public sealed class UpdateDeckCodec : ICtosCodec<UpdateDeck>
         var main = reader.ReadInt32();
         var side = reader.ReadInt32();
         var deckMain = ReadIds(reader, main);
-        var deckExtra = ReadIds(reader, side);
-        return new UpdateDeck(deckMain, Side: null, deckExtra);
+        var deckSide = ReadIds(reader, side);
+        return new UpdateDeck(deckMain, null, deckSide);
     }
 
     private static void WriteIds(BinaryWriter writer,

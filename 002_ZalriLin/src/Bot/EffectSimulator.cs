@@ -138,7 +138,7 @@ namespace ZalriLin.Bot
                     if (m.What == EffectWhat.Hand) after.BotHand = Math.Max(0, after.BotHand - n);
                     PayMaterials(after, m);
                     for (int i = 0; i < n; i++)
-                        after = BoardEvaluator.WithBotMonster(after, atk, def, atk >= def);
+                        after = BoardEvaluator.WithBotMonster(after, atk, def, atk >= def, true);
                     break;
                 }
 

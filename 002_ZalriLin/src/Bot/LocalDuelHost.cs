@@ -85,8 +85,8 @@ namespace ZalriLin.Bot
             scriptReaderFn = OnScriptReader;
             // Starts at 1 MiB, and OnScriptReader grows it when a script does not fit.
             GrowScriptBuffer(1 << 20);
-            EngineApi.card_reader = cardReaderFn;
-            EngineApi.script_reader = scriptReaderFn;
+            EngineApi.set_card_reader(cardReaderFn);
+            EngineApi.set_script_reader(scriptReaderFn);
         }
 
         /// <summary>
