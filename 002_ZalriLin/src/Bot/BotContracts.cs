@@ -134,7 +134,7 @@ namespace ZalriLin.Bot
 
     /// <summary>
     /// The card record the engine's card reader fills, in the engine's layout (all little endian,
-    /// 72 bytes): int32 code, int32 alias, uint16 setcode[16], int32 type, level, attribute, race,
+    /// 76 bytes): int32 code, int32 alias, uint16 setcode[16], int32 type, level, attribute, race,
     /// attack, defense, lscale, rscale, link_marker. The engine stand-in declares the same struct.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
