@@ -180,6 +180,9 @@ namespace ZalriLin.Tools.BotArena
                 s => Console.Error.WriteLine(prefix + s)) : null;
             ReplayOracle oracleB = o.LookaheadOn(o.knobsB) ? new ReplayOracle(1,
                 s => Console.Error.WriteLine(prefix + s)) : null;
+            // Rollouts replay the live duel from its seed, so a duel left to chance still gets one
+            // they can repeat.
+            int hostSeed = coreSeed == 0 && (oracleA != null || oracleB != null) ? new Random().Next(1, int.MaxValue) : coreSeed;
 
             try
             {
@@ -219,7 +222,7 @@ namespace ZalriLin.Tools.BotArena
                     ExtraA = extraA,
                     MainB = mainB,
                     ExtraB = extraB,
-                    Seed = coreSeed,
+                    Seed = hostSeed,
                     // Only record responses when somebody will read them.
                     RecordResponses = oracleA != null || oracleB != null,
                     Log = o.verbose ? s => Console.Error.WriteLine(prefix + s) : (Action<string>)null,
@@ -234,8 +237,8 @@ namespace ZalriLin.Tools.BotArena
 
                     // Both oracles get the same deck lists and core seed as the host, so their
                     // rollouts start from the same duel.
-                    oracleA?.Attach(host, rollout, mainA, extraA, mainB, extraB, coreSeed);
-                    oracleB?.Attach(host, rollout, mainA, extraA, mainB, extraB, coreSeed);
+                    oracleA?.Attach(host, rollout, mainA, extraA, mainB, extraB, hostSeed);
+                    oracleB?.Attach(host, rollout, mainA, extraA, mainB, extraB, hostSeed);
                 }
 
                 LocalDuelOutcome outcome = host.Run();
