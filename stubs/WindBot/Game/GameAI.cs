@@ -200,12 +200,13 @@ namespace WindBot.Game
             respond(answer);
         }
 
-        /// <summary>Own costs take the least valuable cards; picks among the enemy's take the most valuable.</summary>
+        /// <summary>Own costs and attack targets take the least valuable cards; other picks among the enemy's
+        /// take the most valuable.</summary>
         private static List<int> DefaultSelection(IList<ClientCard> cards, int min, int max, int hint)
         {
             int n = Math.Min(Math.Max(min, 1), Math.Min(max, cards.Count));
             IEnumerable<int> order = Enumerable.Range(0, cards.Count);
-            if (hint == HintRelease || hint == HintDiscard) order = order.OrderBy(i => Value(cards[i]));
+            if (hint == HintRelease || hint == HintDiscard || hint == HintAttackTarget) order = order.OrderBy(i => Value(cards[i]));
             else if (cards.All(c => c.Controller == 1)) order = order.OrderByDescending(i => Value(cards[i]));
             return order.Take(n).ToList();
         }

@@ -62,6 +62,8 @@ namespace YGOSharp.Network
         /// <summary>The next received packet, reading what the socket has first.</summary>
         internal bool TryReceive(out byte[] packet)
         {
+            // A socket that reads as ready with nothing to read was closed by the other end.
+            if (stream != null && !closed && tcp.Available == 0 && tcp.Client.Poll(0, SelectMode.SelectRead)) Close();
             while (stream != null && !closed && tcp.Available > 0)
             {
                 int n = stream.Read(chunk, 0, chunk.Length);
