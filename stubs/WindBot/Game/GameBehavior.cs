@@ -306,8 +306,6 @@ namespace WindBot.Game
 
         private void OnPrompt(GameMessage id, BinaryReader r)
         {
-            int hint = selectHint;
-            selectHint = 0;
             switch (id)
             {
                 case GameMessage.SelectBattlecmd: AI.OnSelectBattleCmd(ReadBattleOffer(r)); break;
@@ -315,6 +313,8 @@ namespace WindBot.Game
                 case GameMessage.SelectCard:
                 case GameMessage.SelectTribute:
                 {
+                    int hint = selectHint;
+                    selectHint = 0;
                     r.ReadByte();
                     bool cancelable = r.ReadByte() != 0;
                     int min = r.ReadByte(), max = r.ReadByte();
