@@ -173,14 +173,14 @@ namespace WindBot.Game
                     int data = r.ReadInt32();
                     if (type == 3) selectHint = data;
                     break;
-                case (GameMessage)4:
+                case (GameMessage)4: // MSG_START, which the host itself sends
                     OnStart(r);
                     break;
                 case GameMessage.Win:
                     int winner = r.ReadByte();
                     if (!mirror) YGOL_DuelResult?.Invoke(Game.Username, winner == 2 ? 2 : Local(winner), Duel.Turn);
                     break;
-                case (GameMessage)6:
+                case (GameMessage)6: // MSG_UPDATE_DATA, which the host itself sends
                     OnUpdateData(r);
                     break;
                 case GameMessage.NewTurn:
