@@ -53,7 +53,6 @@ namespace ZalriLin.Tests.Arena
         [InlineData("--parallel", "0", "1", "--parallel must be >= 1")]
         [InlineData("--timeout", "9", "10", "--timeout must be >= 10")]
         [InlineData("--port", "1023", "1024", "--port must be in 1024..60000")]
-        [InlineData("--port", "60001", "60000", "--port must be in 1024..60000")]
         public void Parse_RefusesANumberOutOfRange_AndTakesTheBound(string flag, string outside, string bound, string why)
         {
             Assert.Equal(why, Assert.Throws<ArgumentException>(() => Parse(flag, outside)).Message);

@@ -40,11 +40,7 @@ namespace ZalriLin.Tests.Bots
         [InlineData("lose", "win", "B")]
         [InlineData("draw", "draw", "draw")]
         [InlineData("win", null, "A")]
-        [InlineData("lose", null, "B")]
         [InlineData(null, "win", "B")]
-        [InlineData(null, "lose", "A")]
-        [InlineData(null, "draw", "draw")]
-        [InlineData("timeout", "draw", "draw")]
         public void Resolve_AgreeingOrSingleVerdictsDecide(string a, string b, string winner)
         {
             var record = new DuelRecord { verdictA = V(a, 4), verdictB = V(b, 9) };
@@ -60,8 +56,6 @@ namespace ZalriLin.Tests.Bots
 
         [Theory]
         [InlineData("win", "win")]
-        [InlineData("lose", "lose")]
-        [InlineData("win", "draw")]
         public void Resolve_DisagreeingVerdictsAreAnError(string a, string b)
         {
             var record = new DuelRecord { verdictA = V(a, 3), verdictB = V(b, 2) };

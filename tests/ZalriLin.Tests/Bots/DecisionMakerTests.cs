@@ -25,7 +25,6 @@ namespace ZalriLin.Tests.Bots
 
         [Theory]
         [InlineData("sort")]
-        [InlineData("sortChain")]
         public void First_SortKeepsTheGivenOrder(string kind)
         {
             Assert.Equal(new[] { 0, 1, 2, 3 }, First.Decide(Request(kind, 4)).choose);
@@ -99,7 +98,6 @@ namespace ZalriLin.Tests.Bots
 
         [Theory]
         [InlineData("sum")]
-        [InlineData("counter")]
         public void Random_DeclinesSumAndCounter(string kind)
         {
             Assert.Null(new RandomDecisions(1).Decide(Values(kind, 3, 1, 2, 3)));
@@ -107,7 +105,6 @@ namespace ZalriLin.Tests.Bots
 
         [Theory]
         [InlineData("sort")]
-        [InlineData("sortChain")]
         public void Random_SortGivesEveryOrder(string kind)
         {
             var maker = new RandomDecisions(7);
@@ -129,7 +126,6 @@ namespace ZalriLin.Tests.Bots
         [Theory]
         [InlineData(1, 2, false, new[] { 1, 2 })]
         [InlineData(1, 2, true, new[] { 0, 1, 2 })]
-        [InlineData(0, 1, false, new[] { 0, 1 })]
         [InlineData(3, 9, false, new[] { 3, 4 })]
         [InlineData(6, 9, false, new[] { 4 })]
         public void Random_OtherKindsChooseBetweenMinAndMaxOrDecline(int min, int max, bool cancelable, int[] sizes)

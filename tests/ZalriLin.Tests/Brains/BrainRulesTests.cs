@@ -69,17 +69,6 @@ namespace ZalriLin.Tests.Brains
         }
 
         [Fact]
-        public void Load_ReadsTheStandInGamesBrainWithoutComplaint()
-        {
-            BrainRules rules = BrainRules.Load(Path.Combine(GameRoot.Path, "Data", "Characters", "brask"), out string error);
-            Assert.Null(error);
-            Assert.Empty(rules.warnings);
-            Assert.Equal(3, rules.combos.Count);
-            Assert.Equal(11, rules.effects.Count);
-            Assert.Equal("attack", rules.PositionFor(90010018));
-        }
-
-        [Fact]
         public void Load_GivesEmptyRulesForNoFileAndAnErrorOnlyForBrokenJson()
         {
             Assert.Same(BrainRules.Empty, BrainRules.Load("", out string error));

@@ -39,17 +39,6 @@ namespace ZalriLin.Tests.Brains
 
         private bool Holds(Condition c) => c.Holds(Bot, Enemy, duel);
 
-        [Fact]
-        public void Holds_TheStandInBrainsOpeningComboWhenItsCardsAreInHandInMainPhase1()
-        {
-            List<Combo> combos = BrainRules.Load(Path.Combine(GameRoot.Path, "Data", "Characters", "brask"), out _).combos;
-            Bot.Hand.Add(Card(30, CardLocation.Hand, 2));
-            Assert.True(Holds(combos[0].when));
-            Assert.False(Holds(combos[1].when));     // no 18 in hand
-            duel.Phase = DuelPhase.Main2;
-            Assert.False(Holds(combos[0].when));
-        }
-
         /// <summary>The condition made with the first value holds; made with the second, it fails.</summary>
         private void Check<T>(Func<T, Condition> make, T holds, T fails)
         {

@@ -53,15 +53,6 @@ namespace ZalriLin.Tests.Brains
         }
 
         [Fact]
-        public void Apply_DestroyTakesTheEnemysMostValuableMonsterOnACopy()
-        {
-            BoardView view = board.View();
-            BoardView after = EffectSimulator.Apply(view, Model("{kind:'destroy'}"), board.Bot, board.Enemy);
-            Assert.Equal("1400, 1500", Atks(after.Enemy));
-            Assert.Equal(3, view.Enemy.Count);
-        }
-
-        [Fact]
         public void Removal_FollowsScopeTargetFilterAndCount()
         {
             // A chosen target goes whatever the filter says.

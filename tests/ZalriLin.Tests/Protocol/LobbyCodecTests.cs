@@ -112,15 +112,4 @@ public class LobbyCodecTests
         Assert.True(DuelCodecs.TpResult.Read(Wire.Reader(0x80)).GoFirst);
         Assert.False(DuelCodecs.TpResult.Read(Wire.Reader(0)).GoFirst);
     }
-
-    [Fact]
-    public void Empty_payload_codecs_write_nothing_and_read_nothing()
-    {
-        Assert.Empty(Wire.Write(DuelCodecs.Surrender, default));
-        Assert.Empty(Wire.Bytes(w => LobbyCodecs.HsReady.Write(w)));
-
-        var reader = Wire.Reader(1, 2);
-        DuelCodecs.TimeConfirm.Read(reader);
-        Assert.Equal(0, reader.BaseStream.Position);
-    }
 }

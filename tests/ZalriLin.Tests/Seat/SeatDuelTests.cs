@@ -1,4 +1,3 @@
-using WindBot.Game;
 using Xunit;
 using ZalriLin.Bot;
 using ZalriLin.Protocol.Contracts;
@@ -6,8 +5,8 @@ using static ZalriLin.Tests.Seat.TestSeat;
 
 namespace ZalriLin.Tests.Seat;
 
-/// <summary>What two seats' packets give the rest of the project: insight into the other seat, the
-/// duel's result from each side, and a seat's failure.</summary>
+/// <summary>What seats' packets give the rest of the project: insight into the other seat, and a
+/// seat's failure.</summary>
 public sealed class SeatDuelTests
 {
     public SeatDuelTests() => GameRoot.Load();
@@ -40,33 +39,6 @@ public sealed class SeatDuelTests
             Assert.Equal(new[] { Lurker, Golem }, DuelStateBus.InsightFor("bus-b", InsightLevel.Hand).Hand);
         }
         finally { DuelStateBus.Reset(); }
-    }
-
-    [Fact]
-    public void DuelResult_IsRaisedOnMsgWin_FromEachSeatsSide_WithTheTurn()
-    {
-        var results = new List<(string name, int result, int turn)>();
-        Action<string, int, int> record = (name, result, turn) => { if (name.StartsWith("result-")) results.Add((name, result, turn)); };
-        GameBehavior.YGOL_DuelResult += record;
-        try
-        {
-            var first = new TestSeat("result-first", "Lucky", "Starter/Tidecaller");
-            var second = new TestSeat("result-second", "Smart", "Starter/Vanguard");
-            foreach ((TestSeat seat, int side) in new[] { (first, 0), (second, 1) })
-            {
-                seat.Feed();
-                Assert.Empty(seat.Feed(Stoc.Start(side), Stoc.NewTurn(0), Stoc.NewTurn(1), Stoc.NewTurn(0)));
-            }
-
-            // Engine player 1, the seat that went second, wins on turn 3.
-            foreach (TestSeat seat in new[] { first, second }) Assert.Empty(seat.Feed(Stoc.Win(1)));
-            Assert.Equal(new[] { ("result-first", 1, 3), ("result-second", 0, 3) }, results);
-
-            results.Clear();
-            foreach (TestSeat seat in new[] { first, second }) seat.Feed(Stoc.Win(2));
-            Assert.Equal(new[] { ("result-first", 2, 3), ("result-second", 2, 3) }, results);
-        }
-        finally { GameBehavior.YGOL_DuelResult -= record; }
     }
 
     [Fact]

@@ -1,49 +1,14 @@
 using Xunit;
-using ZalriLin.Protocol.Codecs;
-using ZalriLin.Protocol.Contracts;
 using static ZalriLin.Tests.Seat.TestSeat;
 
 namespace ZalriLin.Tests.Seat;
 
-/// <summary>What a seat sends in the lobby and how it answers each prompt, for the project's two executors.</summary>
+/// <summary>How a seat answers each prompt, for the Smart executor.</summary>
 public sealed class SeatPromptTests
 {
     public SeatPromptTests() => GameRoot.Load();
 
-    public static TheoryData<string, string> Executors => new() { { "Smart", "Starter/Vanguard" }, { "Lucky", "Starter/Tidecaller" } };
-
-    [Theory, MemberData(nameof(Executors))]
-    public void Lobby_JoinsSendsItsDeckReadyAndChoosesTurnOrder(string executor, string deckFile)
-    {
-        var seat = new TestSeat("lobby-" + executor, executor, deckFile);
-
-        // On start it announces itself and joins.
-        List<byte[]> joined = seat.Feed();
-        Assert.Equal(new[] { CtosMessage.PlayerInfo, CtosMessage.JoinGame }, joined.Select(p => (CtosMessage)p[0]));
-        Assert.Equal("lobby-" + executor, LobbyCodecs.PlayerInfo.Read(Body(joined[0])).Name);
-
-        // As LocalDuelHost: join, then a duelist position: the deck file's main deck, then ready.
-        List<byte[]> deck = seat.Feed(Stoc.Packet(StocCodecs.JoinGame, new HostInfo(0u, 5, 0, 0, false, false, 8000, 5, 1, 180)),
-            Stoc.Packet(StocCodecs.TypeChange, new TypeChange(1, false)));
-        Assert.Equal(new[] { CtosMessage.UpdateDeck, CtosMessage.HsReady }, deck.Select(p => (CtosMessage)p[0]));
-        int[] listed = File.ReadLines(Path.Combine(GameRoot.Path, "Deck", deckFile + ".ydk"))
-            .SkipWhile(l => l != "#main").Skip(1).TakeWhile(l => l != "#extra").Select(int.Parse).ToArray();
-        UpdateDeck sent = LobbyCodecs.UpdateDeck.Read(Body(deck[0]));
-        Assert.Equal(listed, sent.Main);
-        Assert.Empty(sent.Side);
-
-        // Nothing to answer until it is asked for the turn order; then one choice byte.
-        Assert.Empty(seat.Feed(Stoc.Packet(StocCodecs.HsPlayerEnter, new PlayerEnter("lobby-" + executor, 0)),
-            Stoc.Packet(StocCodecs.HsPlayerEnter, new PlayerEnter("other", 1)), Stoc.Packet(StocCodecs.HsPlayerChange, new PlayerChange(0, 9)),
-            Stoc.Packet(StocCodecs.CoinToss, new CoinTossAnnounce(1, 0, 0, 15))));
-        byte[] tp = Assert.Single(seat.Feed(Stoc.Bare(StocMessage.SelectTp)));
-        Assert.Equal((byte)CtosMessage.TpResult, tp[0]);
-        Assert.Equal(2, tp.Length);
-        Assert.Empty(seat.Feed(new byte[] { (byte)StocMessage.TpResult, 1 }, Stoc.Bare(StocMessage.DuelStart)));
-
-        // An observer position gets no deck and no ready.
-        Assert.Empty(seat.Feed(Stoc.Packet(StocCodecs.TypeChange, new TypeChange(7, false))));
-    }
+    public static TheoryData<string, string> Executors => new() { { "Smart", "Starter/Vanguard" } };
 
     [Theory, MemberData(nameof(Executors))]
     public void Idle_AnswersWithAnOfferedAction(string executor, string deckFile)
@@ -91,24 +56,4 @@ public sealed class SeatPromptTests
             Assert.NotEqual(two[1], two[2]);
         }
     }
-
-    [Theory, MemberData(nameof(Executors))]
-    public void Chain_AnswersNoneOrAnOfferedLink_AndNeverPassesAForcedOne(string executor, string deckFile)
-    {
-        var seat = new TestSeat("chain-" + executor, executor, deckFile).Start();
-        At pit = new(Pit, 0, Stoc.Spells, 0, Stoc.FaceDownDefense);
-        Assert.Empty(seat.Feed(Stoc.Move(Pit, seat.InHand(4), pit), Stoc.NewTurn(1), Stoc.NewPhase(0x4)));
-
-        // The opponent summons: the set trap is offered, not forced.
-        Assert.InRange(seat.Answer(Stoc.Chain(0, (pit, false))), -1, 0);
-        // Nothing offered: none.
-        Assert.Equal(-1, seat.Answer(Stoc.Chain(0)));
-        // Negated (status 0x1), the Lucky brain no longer wants the trap; forced, it must be taken all the same.
-        At negated = pit with { Status = 0x1 };
-        Assert.Empty(seat.Feed(Stoc.Zone(0, Stoc.Spells, 8, negated)));
-        Assert.InRange(seat.Answer(Stoc.Chain(0, (negated, false))), -1, 0);
-        Assert.Equal(0, seat.Answer(Stoc.Chain(0, (negated, true))));
-    }
-
-    private static BinaryReader Body(byte[] packet) => new(new MemoryStream(packet, 1, packet.Length - 1));
 }

@@ -14,10 +14,8 @@ internal readonly record struct At(int Code, int Con, int Loc, int Seq, int Pos 
 /// (<c>[1][msgId][body]</c>) in the layouts of DESIGN.md.</summary>
 internal static class Stoc
 {
-    public const int Hand = 0x2, Monsters = 0x4, Spells = 0x8;
+    public const int Hand = 0x2, Monsters = 0x4;
     public const int FaceUpAttack = 0x1, FaceDownDefense = 0x8;
-
-    public static byte[] Packet<T>(IStocCodec<T> codec, T value) => Build(w => { w.Write((byte)codec.Id); codec.Write(w, value); });
 
     public static byte[] Bare(StocMessage id) => new[] { (byte)id };
 
@@ -57,8 +55,6 @@ internal static class Stoc
 
     public static byte[] Hint(int type, int data) => Msg(2, w => { w.Write((byte)type); w.Write((byte)0); w.Write(data); });
 
-    public static byte[] Win(int winner) => Msg(5, w => { w.Write((byte)winner); w.Write((byte)4); });
-
     /// <summary>MSG_SELECT_IDLECMD: summon, special summon, reposition, monster set, spell set, activate (desc 0).</summary>
     public static byte[] Idle(int player, At[] summon, At[] mset, At[] sset, At[] activate, bool battle, bool end) => Msg(11, w =>
     {
@@ -86,15 +82,6 @@ internal static class Stoc
         w.Write((byte)player); w.Write(cancelable ? (byte)1 : (byte)0); w.Write((byte)min); w.Write((byte)max);
         w.Write((byte)cards.Length);
         foreach (At c in cards) { Card(w, c); w.Write((byte)0); }
-    });
-
-    public static byte[] Chain(int player, params (At card, bool forced)[] links) => Msg(16, w =>
-    {
-        w.Write((byte)player); w.Write((byte)links.Length); w.Write((byte)0); w.Write(0); w.Write(0);
-        foreach ((At card, bool forced) in links)
-        {
-            w.Write((byte)0); w.Write(forced ? (byte)1 : (byte)0); Card(w, card); w.Write((byte)0); w.Write(0);
-        }
     });
 
     private static void Card(BinaryWriter w, At c) { w.Write(c.Code); w.Write((byte)c.Con); w.Write((byte)c.Loc); w.Write((byte)c.Seq); }
