@@ -3,7 +3,6 @@ using WindBot.Game;
 using Xunit;
 using YGOSharp.OCGWrapper.Enums;
 using ZalriLin.Bot;
-using ZalriLin.Tests.BotLibrary;
 using static ZalriLin.Tests.Brains.Board;
 
 namespace ZalriLin.Tests.Brains

@@ -8,7 +8,7 @@ using ZalriLin.Protocol.Contracts;
 namespace ZalriLin.Tests.Seat;
 
 /// <summary>A card as an offer or a move names it: engine player, location, sequence, position.</summary>
-internal readonly record struct At(int Code, int Con, int Loc, int Seq, int Pos = 0, int Status = 0);
+internal readonly record struct At(int Code, int Con, int Loc, int Seq, int Pos = 0);
 
 /// <summary>STOC packets for a seat: lobby packets through the project's STOC codecs, game messages
 /// (<c>[1][msgId][body]</c>) in the layouts of DESIGN.md.</summary>
@@ -49,7 +49,7 @@ internal static class Stoc
             At card = cards.FirstOrDefault(c => c.Seq == s && c.Code != 0);
             if (card.Code == 0) { w.Write(4); continue; }
             w.Write(20); w.Write(0x1 | 0x2 | 0x80000); w.Write(card.Code);
-            w.Write(card.Con | card.Loc << 8 | card.Seq << 16 | card.Pos << 24); w.Write(card.Status);
+            w.Write(card.Con | card.Loc << 8 | card.Seq << 16 | card.Pos << 24); w.Write(0);
         }
     });
 

@@ -1,11 +1,10 @@
 using Microsoft.Data.Sqlite;
 using ZalriLin.Tools.BotArena;
 
-namespace ZalriLin.Tests.BotLibrary
+namespace ZalriLin.Tests.Brains
 {
-    /// <summary>One card row: the datas columns the loader reads, and the texts name/desc.</summary>
-    internal sealed record Row(int Id, int Type, int Atk = 0, int Def = 0, int Level = 0, int Race = 0,
-        int Attribute = 0, int Alias = 0, long Setcode = 0, string Name = "Card", string Desc = "");
+    /// <summary>One card row: the datas columns the simulator reads.</summary>
+    internal sealed record Row(int Id, int Type, int Atk, int Def, int Level);
 
     /// <summary>
     /// Expansion card databases in a temp folder, loaded over stubs/game the way a BotArena worker
@@ -35,11 +34,8 @@ namespace ZalriLin.Tests.BotLibrary
             command.ExecuteNonQuery();
             foreach (Row r in rows)
             {
-                command.CommandText = $"INSERT INTO datas VALUES ({r.Id}, 3, {r.Alias}, {r.Setcode}, {r.Type}, {r.Atk}, {r.Def},"
-                    + $" {r.Level}, {r.Race}, {r.Attribute}, 0); INSERT INTO texts VALUES ({r.Id}, $name, $desc);";
-                command.Parameters.Clear();
-                command.Parameters.AddWithValue("$name", (object)r.Name ?? DBNull.Value);
-                command.Parameters.AddWithValue("$desc", (object)r.Desc ?? DBNull.Value);
+                command.CommandText = $"INSERT INTO datas VALUES ({r.Id}, 3, 0, 0, {r.Type}, {r.Atk}, {r.Def},"
+                    + $" {r.Level}, 0, 0, 0); INSERT INTO texts VALUES ({r.Id}, 'Card', '');";
                 command.ExecuteNonQuery();
             }
             return path;
