@@ -830,7 +830,7 @@ namespace ZalriLin.Bot
             // full attack hits the bot.
             int attacker = view.IndexOfEnemy(ctx.Attacker);
             if (attacker < 0) return view;
-            int atk = Math.Max(0, ctx.Attacker.Attack);
+            int atk = Math.Max(0, view.Enemy[attacker].Atk);
             if (ctx.Defender == null)
             {
                 view.BotLp -= atk;

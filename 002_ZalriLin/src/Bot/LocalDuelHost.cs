@@ -139,7 +139,7 @@ namespace ZalriLin.Bot
 
         private enum Verdict { Continue, Prompt, Finished }
 
-        private enum PileHiding { None, NonPublic, All }
+        private enum PileHiding { None, NonPublic, All, FaceDown }
 
         public sealed class Options
         {
@@ -798,7 +798,7 @@ namespace ZalriLin.Bot
             for (int p = 0; p < 2; p++) RefreshField(p, LOCATION_SZONE, QUERY_SZONE, 8); // spell/trap
             for (int p = 0; p < 2; p++) RefreshPile(p, LOCATION_HAND, QUERY_HAND, PileHiding.NonPublic); // hand
             for (int p = 0; p < 2; p++) RefreshPile(p, LOCATION_GRAVE, QUERY_PILE, PileHiding.None); // graveyard: open cards
-            for (int p = 0; p < 2; p++) RefreshPile(p, LOCATION_REMOVED, QUERY_PILE, PileHiding.None); // removed: open cards
+            for (int p = 0; p < 2; p++) RefreshPile(p, LOCATION_REMOVED, QUERY_PILE, PileHiding.FaceDown); // removed: face-up cards open
             for (int p = 0; p < 2; p++) RefreshPile(p, LOCATION_EXTRA, QUERY_PILE, PileHiding.All); // extra deck
         }
 
@@ -867,7 +867,9 @@ namespace ZalriLin.Bot
                 // Cloned only when blanking, so the owner's view is never altered by the
                 // opponent's copy.
                 byte[] src = viewer == player || hiding == PileHiding.None ? query : (byte[])query.Clone();
-                if (viewer != player && hiding != PileHiding.None)
+                if (viewer != player && hiding == PileHiding.FaceDown)
+                    BlankFaceDownCodes(src);
+                else if (viewer != player && hiding != PileHiding.None)
                     MessageScan.BlankPileCodes(src, hiding == PileHiding.All);
 
                 // Two leading bytes, player and location, then the queried records unchanged in
@@ -878,6 +880,17 @@ namespace ZalriLin.Bot
                 Buffer.BlockCopy(src, 0, msg, 2, src.Length);
                 SendGameMsg(seatOfPlayer[viewer], 6, msg);
             }
+        }
+
+        /// <summary>
+        /// Zeroes the code of each face-down record. With QUERY_PILE the code is the first field
+        /// and byte 15 holds the position, as RefreshField reads it.
+        /// </summary>
+        private static void BlankFaceDownCodes(byte[] src)
+        {
+            int size;
+            for (int off = 0; off + 16 <= src.Length && (size = BitConverter.ToInt32(src, off)) >= 16; off += size)
+                if ((src[off + 15] & POS_FACEDOWN) != 0) Array.Clear(src, off + 8, 4);
         }
 
         // ============================ transport ==========================

@@ -2528,8 +2528,10 @@ namespace ZalriLin.Bot
         {
             if (!Journaling || journalDuelEnded) return;
             string me = AI?.Game?.Username;
-            // Only the result for this bot's own username closes its journal.
-            if (me == null || !string.Equals(me, username, StringComparison.Ordinal)) return;
+            // Only the result for this bot's own username closes its journal. Without a username
+            // none ever will, so the handler lets go at the first result.
+            if (me == null) { GameBehavior.YGOL_DuelResult -= OnJournalDuelResult; return; }
+            if (!string.Equals(me, username, StringComparison.Ordinal)) return;
             journalDuelEnded = true;
             GameBehavior.YGOL_DuelResult -= OnJournalDuelResult;
             try

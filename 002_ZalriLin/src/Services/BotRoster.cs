@@ -279,7 +279,7 @@ namespace ZalriLin.Services
             {
                 // Only the first Name token is replaced, and a command with no Name token is left
                 // as it is. Quotes are removed from the name so it cannot close the value.
-                command = NameToken.Replace(command, "Name=\"" + Unquoted(seatName) + "\"", 1);
+                command = NameToken.Replace(command, _ => "Name=\"" + Unquoted(seatName) + "\"", 1);
             }
             if (bot.needsDeckFile && !string.IsNullOrEmpty(deckPath))
             {

@@ -145,6 +145,9 @@ namespace ZalriLin.Tests.Brains
             BoardView any = Do("{kind:'boost', scope:'any', amount:5000}", Target(E2));
             Assert.Equal(("2400, 1200", "3000, 0, 1500"), (Atks(any.Bot), Atks(any.Enemy)));
             Assert.Equal(2300, Do("{kind:'boost', scope:'self', def:300}").Bot[0].Def);
+            // The pending battle is fought with the lowered ATK: E1 at 2000 falls to B1's 2400.
+            BoardView weakened = Do("{kind:'boost', amount:1000}", new EffectContext { Attacker = E1, Defender = B1 });
+            Assert.Equal((8000, 7600, 2, 2), (weakened.BotLp, weakened.EnemyLp, weakened.Bot.Count, weakened.Enemy.Count));
         }
 
         [Fact]
