@@ -148,13 +148,13 @@ public sealed class TagPartnerCardsCodec : IStocCodec<TagPartnerCards>
             deckIds[i] = (int)reader.ReadUInt32();
 
         // The body follows the header in hand, extra, deck order.
-        return new TagPartnerCards(side, version, handIds, extraIds, deckIds);
+        return new TagPartnerCards(version, side, handIds, extraIds, deckIds);
     }
 
     public void Write(BinaryWriter writer, TagPartnerCards payload)
     {
-        writer.Write(payload.Side);
         writer.Write(payload.Version);
+        writer.Write(payload.Side);
         // Hand and extra counts are single bytes, so each list must hold 255 cards or fewer.
         writer.Write((byte)payload.Hand.Length);
         writer.Write((byte)payload.Extra.Length);

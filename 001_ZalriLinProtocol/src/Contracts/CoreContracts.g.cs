@@ -17,7 +17,7 @@ public static class FeatureFlags
 {
     public const uint Appearance     = 0x1u;
     public const uint Dialogue       = 0x2u;
-    public const uint All            = 0x27FBu;
+    public const uint All            = 0x27FFu;
     public const uint SetupPairs     = 0x4u;
     public const uint SeatPlan       = 0x8u;
     public const uint RulesRestart   = 0x10u;

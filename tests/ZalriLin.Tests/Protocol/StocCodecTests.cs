@@ -126,6 +126,7 @@ public class StocCodecTests
         var cards = new TagPartnerCards(1, 2, new[] { 0x80000001u, 5u }, new[] { 7u }, new[] { 100, 200, 300 });
         var bytes = Wire.Write(StocCodecs.TagPartnerCards, cards);
         Assert.Equal(TagPartnerCardsCodec.HeaderSize + 6 * 4, bytes.Length);
+        Assert.Equal(new byte[] { 1, 2 }, bytes[..2]);
 
         var back = Wire.ReadAll(StocCodecs.TagPartnerCards, bytes);
         Assert.Equal((1, 2), (back.Version, back.Side));
@@ -147,6 +148,7 @@ public class StocCodecTests
         Assert.Equal(3, cap.Seat);
         Assert.Equal(capability, cap.Payload);
         Assert.Equal(new byte[] { 3, 0, 9, 0 }, Wire.Write(StocCodecs.Capability, cap)[..4]);
+        Assert.True(cap.Payload.Has(FeatureFlags.SetupPairs));
 
         var look = Wire.SizedStoc(StocCodecs.Appearance,
             new Stamped<AppearanceState>(1, new AppearanceState(new[] { 1, 2, 3 }, "deck", "char", "group")),
