@@ -90,9 +90,10 @@ namespace ZalriLin.Tools.BotArena
 
             foreach (string zipPath in paths)
             {
+                ZipArchive zip = null;
                 try
                 {
-                    var zip = ZipFile.OpenRead(zipPath);
+                    zip = ZipFile.OpenRead(zipPath);
                     var entries = new Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
                     foreach (ZipArchiveEntry e in zip.Entries)
                     {
@@ -123,6 +124,7 @@ namespace ZalriLin.Tools.BotArena
                 {
                     // An unreadable or corrupt archive is logged and skipped, so the other
                     // archives still load.
+                    zip?.Dispose();
                     Worker.Log("local host: skipping " + zipPath + " (" + ex.Message + ")");
                 }
             }

@@ -318,6 +318,10 @@ namespace ZalriLin.Tools.BotArena
                         Log("global deadline hit; abandoning " + queue.Count + " pending duel(s)");
                         while (queue.Count > 0)
                             ArenaReport.Tally(result, new DuelRecord { index = queue.Dequeue(), winner = "error", error = "run deadline" });
+                        // Duels still being played are recorded the same way.
+                        foreach (WorkerHandle w in workers)
+                            if (w.Busy != 0)
+                                ArenaReport.Tally(result, new DuelRecord { index = w.Busy, winner = "error", error = "run deadline" });
                         break;
                     }
 

@@ -60,6 +60,9 @@ internal sealed class WorkerHandle
 
     private StreamWriter log;
 
+    /// <summary>Both stream readers and the parent write the log, and Kill closes it, under this lock.</summary>
+    private readonly object logGate = new();
+
     public bool Alive => process is { HasExited: false };
 
     public void Start()
@@ -153,7 +156,7 @@ internal sealed class WorkerHandle
         process.ErrorDataReceived += (_, e) =>
         {
             if (e.Data != null)
-                log.WriteLine(e.Data);
+                WriteLog(e.Data);
         };
         process.Start();
         // Both streams are read asynchronously, which stops the child from blocking on a full
@@ -169,7 +172,7 @@ internal sealed class WorkerHandle
         // Only lines starting with '{' are treated as messages.
         if (line.Length == 0 || line[0] != '{')
         {
-            log.WriteLine("[stdout] " + line);
+            WriteLog("[stdout] " + line);
             return;
         }
         WorkerMessage msg;
@@ -179,7 +182,7 @@ internal sealed class WorkerHandle
         }
         catch (Exception e)
         {
-            log.WriteLine($"[stdout?] {line} ({e.Message})");
+            WriteLog($"[stdout?] {line} ({e.Message})");
             return;
         }
         // A literal "null" line deserializes to null and is ignored.
@@ -195,13 +198,19 @@ internal sealed class WorkerHandle
                     OnRecord?.Invoke(msg.record);
                 break;
             case "fatal":
-                log.WriteLine("[fatal] " + msg.error);
+                WriteLog("[fatal] " + msg.error);
                 Program.Log($"worker {Index} failed: {msg.error}");
                 break;
             default:
-                log.WriteLine("[stdout] " + line);
+                WriteLog("[stdout] " + line);
                 break;
         }
+    }
+
+    private void WriteLog(string line)
+    {
+        lock (logGate)
+            log?.WriteLine(line);
     }
 
     /// <summary>Hand this worker a duel index over its stdin.</summary>
@@ -217,7 +226,7 @@ internal sealed class WorkerHandle
         }
         catch (Exception e)
         {
-            log.WriteLine($"[parent] could not assign duel {duelIndex}: {e.Message}");
+            WriteLog($"[parent] could not assign duel {duelIndex}: {e.Message}");
         }
     }
 
@@ -249,7 +258,8 @@ internal sealed class WorkerHandle
     }
 
     /// <summary>
-    /// Unlike Quit, this also closes the log; lines arriving afterwards have no open writer.
+    /// Unlike Quit, this also closes the log and releases the process; lines arriving afterwards
+    /// are dropped.
     /// </summary>
     public void Kill()
     {
@@ -264,7 +274,12 @@ internal sealed class WorkerHandle
 
         try
         {
-            log?.Dispose();
+            lock (logGate)
+            {
+                log?.Dispose();
+                log = null;
+            }
+            process?.Dispose();
         }
         catch
         {
