@@ -27,15 +27,15 @@ internal sealed class Options
     public string hostMode = "local";
     public bool verbose;                 // keep [YGOL bot] decision logging (off by default: a batch is thousands of lines)
 
-    /// <summary>--insightA/--insightB (TICKET-042): duel state bus insight per seat — none/hand/full. Overrides the deck
+    /// <summary>--insightA/--insightB: duel state bus insight per seat — none/hand/full. Overrides the deck
     /// brain's knob for that seat; unset, the brain decides (the knob defaults to none).</summary>
     public InsightLevel? insightA;
     public InsightLevel? insightB;
 
-    /// <summary>--knobsA/--knobsB (TICKET-043): per-seat SmartExecutor knob overrides applied ON TOP of the deck
+    /// <summary>--knobsA/--knobsB: per-seat SmartExecutor knob overrides applied ON TOP of the deck
     /// brain's own knobs — comma-separated name=value pairs, names being the executor's knob names (lookahead,
     /// lookaheadTurns, ...). With lookahead above 0 the arena also installs its perfect-information rollout oracle
-    /// for that seat (TICKET-050) — local host only.</summary>
+    /// for that seat — local host only.</summary>
     public Dictionary<string, float> knobsA;
     public Dictionary<string, float> knobsB;
 

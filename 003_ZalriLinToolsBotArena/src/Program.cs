@@ -231,8 +231,7 @@ namespace ZalriLin.Tools.BotArena
                         // duel, so each worker runs one duel at a time.
                         if (w.Alive && w.Busy == 0 && w.Ready && queue.Count > 0)
                         {
-                            int dueli = queue.Dequeue();
-                            w.Assign(dueli);
+                            w.Assign(queue.Dequeue());
                         }
                     }
 
@@ -268,14 +267,14 @@ namespace ZalriLin.Tools.BotArena
 
                         if (w.Busy != 0)
                         {
-                            int dueli = w.Busy;
+                            int duelIndex = w.Busy;
                             w.Busy = 0;
                             // The first death of a duel puts it back in the queue. A second death
                             // records it as an error.
-                            if (redone.Add(dueli))
-                                queue.Enqueue(dueli);
+                            if (redone.Add(duelIndex))
+                                queue.Enqueue(duelIndex);
                             else
-                                ArenaReport.Tally(result, new DuelRecord { index = dueli, winner = "error", error = "worker " + w.Index + " died" });
+                                ArenaReport.Tally(result, new DuelRecord { index = duelIndex, winner = "error", error = "worker " + w.Index + " died" });
                         }
 
                         // A replacement starts only while work is still queued and the budget
@@ -346,7 +345,7 @@ namespace ZalriLin.Tools.BotArena
         private static string WriteReport(ArenaResult result, string extra)
         {
             // Relative to the game root, which became the current directory at startup.
-            Directory.CreateDirectory("Data/BotArena/");
+            Directory.CreateDirectory(ArenaReport.OutputDir);
             string path = ArenaReport.ReportFileName(result, DateTime.Now);
             string json = JsonConvert.SerializeObject(result, Formatting.Indented);
             File.WriteAllText(path, json);

@@ -68,7 +68,7 @@ namespace ZalriLin.Tools.BotArena
             Console.SetOut(Console.Error);
             // ArenaHost diagnostics are forwarded into the parent's worker
             // log rather than discarded.
-            ArenaHost.Sink = (Action<string>)(s => Console.Error.WriteLine(s));
+            ArenaHost.Sink = s => Console.Error.WriteLine(s);
 
             try
             {
@@ -225,7 +225,7 @@ namespace ZalriLin.Tools.BotArena
                     Seed = hostSeed,
                     // Only record responses when somebody will read them.
                     RecordResponses = oracleA != null || oracleB != null,
-                    Log = o.verbose ? s => Console.Error.WriteLine(prefix + s) : (Action<string>)null,
+                    Log = o.verbose ? s => Console.Error.WriteLine(prefix + s) : null,
                 });
 
                 if (oracleA != null || oracleB != null)
@@ -399,7 +399,7 @@ namespace ZalriLin.Tools.BotArena
                 // finish the single-player replay recording.
                 TimeSpan deadline = TimeSpan.FromSeconds(Math.Max(30, o.timeoutSeconds));
                 TimeSpan? verdictSeenAt = null;
-                TimeSpan? last_server_death = null;
+                TimeSpan? deathSeenAt = null;
 
                 while (true)
                 {
@@ -417,7 +417,7 @@ namespace ZalriLin.Tools.BotArena
                     // A server that has quit (engine error mid-duel) can no
                     // longer drive either bot, so do not wait out the timeout.
                     if ((botA.Dead && botB.Dead || !YgoServer.Running)
-                        && elapsed - (last_server_death ?? (last_server_death = elapsed)).Value > TimeSpan.FromSeconds(3))
+                        && elapsed - (deathSeenAt ?? (deathSeenAt = elapsed)).Value > TimeSpan.FromSeconds(3))
                         break;
 
                     // Returning here still runs the finally block (server stop, bot joins,
@@ -604,7 +604,7 @@ namespace ZalriLin.Tools.BotArena
             {
                 string[] args = BuildArgs(command, port);
                 // Set before Config.Load, as with Spawn.
-                SmartExecutor.SeedOverride = applySeed ? (int?)seed : null;
+                SmartExecutor.SeedOverride = applySeed ? seed : null;
                 SmartExecutor.JournalPath = journalFile;
                 // Config is process-global. Load and ReadInfo must run back to back with no other
                 // seat's Load in between.
@@ -618,7 +618,7 @@ namespace ZalriLin.Tools.BotArena
             {
                 string[] args = BuildArgs(command, port);
 
-                SmartExecutor.SeedOverride = applySeed ? (int?)seed : null;
+                SmartExecutor.SeedOverride = applySeed ? seed : null;
                 SmartExecutor.JournalPath = journalFile;
 
                 WindBot.Config.Load(args);

@@ -16,7 +16,7 @@ internal sealed class WorkerHandle
     /// Static, so it is computed once per process. The path is relative to the current directory,
     /// and the timestamp plus process id keep concurrent runs in separate folders.
     /// </summary>
-    public static string LogDir = Path.Combine("Data/BotArena/", "logs",
+    public static string LogDir = Path.Combine(ArenaReport.OutputDir, "logs",
         $"run-{DateTime.Now:yyyyMMdd-HHmmss}-{Environment.ProcessId}");
 
     private readonly Options opts;
