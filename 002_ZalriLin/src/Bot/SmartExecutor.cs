@@ -34,8 +34,8 @@ namespace ZalriLin.Bot
         public static bool Muted;
         public static int? SeedOverride;  // deterministic seed
         // per-duel decision journal, jsonl ( null = off )
-        // duel stamp for the journal's line ids
         public static string JournalPath;
+        // duel stamp for the journal's line ids
         public static int JournalDuel;
         public static ILookaheadOracle Oracle;  // link to the lookahead server, or null
 
@@ -128,7 +128,7 @@ namespace ZalriLin.Bot
         /// <summary>
         /// Large enough to push any kept card below every real worth.
         /// </summary>
-        const float KeepPenalty = 1e+06f;
+        const float KeepPenalty = 1e6f;
         const float FieldMaterialFloor = 2f;
         /// <summary>
         /// A summoned body must come within this of the enemy's best attacker to be worth it.
@@ -740,8 +740,7 @@ namespace ZalriLin.Bot
 
         float ActivationScore(ClientCard card, int desc, out string why)
         {
-            EffectPlan dummy;
-            return ActivationScore(card, desc, out why, out dummy);
+            return ActivationScore(card, desc, out why, out _);
         }
 
         float ActivationScore(ClientCard card, int desc, out string why, out EffectPlan plan)
@@ -765,8 +764,8 @@ namespace ZalriLin.Bot
             if (m != null && m.selfHarm) { why = "selfHarm"; return float.NegativeInfinity; }
             // No modelled effect: read the card text for a removal that would
             // hit nothing of the opponent's or more of our own.
-            if (m == null && !RemovalScopeOk(card, out string onlyBot)) {
-                why = onlyBot;
+            if (m == null && !RemovalScopeOk(card, out string refusal)) {
+                why = refusal;
                 return float.NegativeInfinity;
             }
             // A summoning effect is refused when its body is hopeless against the enemy's best
@@ -1043,7 +1042,7 @@ namespace ZalriLin.Bot
                 return carrier.Attack >= BoostMinAtk ? 1 : 0;
             int after = carrier.Attack + amount;
             bool settles = false;
-            bool evadesAll = true, anyOpposing = false;
+            bool beatsAll = true, anyOpposing = false;
             foreach (ClientCard o in Enemy.GetMonsters())
             {
                 if (o == null || !o.IsFaceup()) continue;
@@ -1052,10 +1051,10 @@ namespace ZalriLin.Bot
                 // others by DEF.
                 int od = o.IsAttack() ? o.Attack : o.Defense;
                 if (carrier.Attack <= od && after > od) settles = true;
-                if (carrier.Attack <= od) evadesAll = false;
+                if (carrier.Attack <= od) beatsAll = false;
             }
             if (settles) return 2;
-            if (carrier.Attack >= BoostMinAtk && (!anyOpposing || evadesAll)) return 1;
+            if (carrier.Attack >= BoostMinAtk && (!anyOpposing || beatsAll)) return 1;
             return 0;
         }
 
@@ -1163,9 +1162,9 @@ namespace ZalriLin.Bot
             }
             // A weak body yields to a flip monster that can be set instead.
             if (best.Score < WeakBodyThreshold
-                && FlipSetBeatsWeakBody(best, out string hopeless))
+                && FlipSetBeatsWeakBody(best, out string flipWhy))
             {
-                if (asked) LogRanked("summon: hold [" + hopeless + "]", ranked);
+                if (asked) LogRanked("summon: hold [" + flipWhy + "]", ranked);
                 if (Journaling) pendingPositionWhy = "flip from hand beats weak body";
                 return false;
             }
@@ -1311,10 +1310,10 @@ namespace ZalriLin.Bot
 
         public override bool OnSelectMonsterSummonOrSet(ClientCard card)
         {
-            bool said = SummonOrSet(card, out string spread);
+            bool setFaceDown = SummonOrSet(card, out string why);
             // Held for JournalMove to claim as this card's position reason.
-            if (Journaling) pendingPositionWhy = spread;
-            return said;
+            if (Journaling) pendingPositionWhy = why;
+            return setFaceDown;
         }
 
         bool SummonOrSet(ClientCard card, out string why)
@@ -2775,7 +2774,7 @@ namespace ZalriLin.Bot
             line["whose"] = Duel.Player == 0 ? "bot" : "enemy";
             // The enemy hand is recorded only at insight level 1 or more, and only when the hand
             // is available.
-            if ((int) Insight.Level >= 1 && Insight.Available)
+            if (Insight.Level >= InsightLevel.Hand && Insight.Available)
                 line["enemyHandKnown"] = Insight.Hand;
             JournalWrite(line);
         }
