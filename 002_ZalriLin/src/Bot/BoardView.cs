@@ -138,11 +138,11 @@ namespace ZalriLin.Bot
             // 0.75 / 0.25, 0.5 gives 0.5 / 0.5, 1 gives 0.25 / 0.75.
             float a = Clamp01(Aggression);
             float lpWeight = 0.5f * (1.5f - a);
-            float unitWeight = 0.5f * (0.5f + a);
+            float enemyLpWeight = 0.5f * (0.5f + a);
 
-            // With lpWeight + unitWeight always 1, e.g. 8000 vs 6000 at aggression 0.5 gives 4000
+            // With lpWeight + enemyLpWeight always 1, e.g. 8000 vs 6000 at aggression 0.5 gives 4000
             // - 3000 = 1000.
-            float score = v.BotLp * lpWeight - v.EnemyLp * unitWeight;
+            float score = v.BotLp * lpWeight - v.EnemyLp * enemyLpWeight;
 
             int botBestAtk = 0, botHighestPower = 0, enemyBestAtk = 0, enemyHighestPower = 0;
             int botLowestAtk = int.MaxValue;   // for the counterattack term: what the board can answer with

@@ -165,7 +165,7 @@ namespace ZalriLin.Bot
             if (noSummonYet.HasValue && noSummonYet.Value && duel.LastSummonPlayer == 0) return false;
             // Lethal compares the projected swing damage with the enemy's LP. Setting it to false
             // requires that the swing is not lethal.
-            if (lethal.HasValue && (BoardEvaluator.SwingDamage(bot, enemy, 1500) >= enemy.LifePoints) != lethal.Value) return false;
+            if (lethal.HasValue && (BoardEvaluator.SwingDamage(bot, enemy, BoardEvaluator.DefaultUnknownPower) >= enemy.LifePoints) != lethal.Value) return false;
 
             if (!string.IsNullOrEmpty(phase))
             {

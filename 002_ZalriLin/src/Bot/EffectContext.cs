@@ -16,6 +16,6 @@ namespace ZalriLin.Bot
         /// <summary>
         /// The ATK/DEF assumed for a card whose stats are hidden.
         /// </summary>
-        public int UnknownPower = 1500;
+        public int UnknownPower = BoardEvaluator.DefaultUnknownPower;
     }
 }

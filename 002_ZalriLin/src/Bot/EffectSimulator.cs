@@ -378,7 +378,7 @@ namespace ZalriLin.Bot
 
         static bool ApplyRemoval(BoardView after, EffectModel m, EffectContext ctx)
         {
-            bool neg = false;
+            bool stoppedAttack = false;
             bool targetsEnemy = m.Scope != EffectScope.Self;
             bool targetsOwn = m.Scope == EffectScope.Self || m.Scope == EffectScope.Both;
             // Scope Any removes from the enemy side unless the chosen target is controlled by the
@@ -392,7 +392,7 @@ namespace ZalriLin.Bot
             {
                 bounceIn = 0;
                 if (m.What == EffectWhat.Monster || m.What == EffectWhat.Any)
-                    neg |= RemoveMonsters(after.Enemy, m, ctx.Target, ctx.Attacker, true, out bounceIn);
+                    stoppedAttack |= RemoveMonsters(after.Enemy, m, ctx.Target, ctx.Attacker, true, out bounceIn);
                 if (m.What == EffectWhat.Backrow || m.What == EffectWhat.Any)
                     bounceIn += RemoveBackrow(after, m, ctx.Target, true);
                 if (m.What == EffectWhat.Hand)
@@ -412,7 +412,7 @@ namespace ZalriLin.Bot
                     after.BotHand -= m.CountAll ? after.BotHand : Math.Min(m.Count, after.BotHand);
                 if (m.Kind == EffectKind.Bounce) after.BotHand += bounceIn;
             }
-            return neg;
+            return stoppedAttack;
         }
 
         /// <summary>True when that side's expected battle attacker was removed.</summary>
@@ -475,17 +475,17 @@ namespace ZalriLin.Bot
 
         static int RemoveBackrow(BoardView after, EffectModel m, ClientCard target, bool enemySide)
         {
-            int zone = enemySide ? after.EnemyBackrow : after.BotBackrow;
-            if (zone <= 0) return 0;
+            int backrow = enemySide ? after.EnemyBackrow : after.BotBackrow;
+            if (backrow <= 0) return 0;
 
             int n;
             // A target in a monster zone means a monster was hit, so no backrow card is counted. A
             // spell-zone target counts one card only when it sits on this side; controller 1 is
             // the enemy.
-            if (m.CountAll) n = zone;
+            if (m.CountAll) n = backrow;
             else if (target != null && target.Location == CardLocation.SpellZone && (target.Controller == 1) == enemySide) n = 1;
             else if (target != null && target.Location == CardLocation.MonsterZone) return 0;
-            else n = Math.Min(Math.Max(1, m.Count), zone);
+            else n = Math.Min(Math.Max(1, m.Count), backrow);
 
             if (enemySide)
             {
@@ -687,7 +687,7 @@ namespace ZalriLin.Bot
             {
                 return filter == null || filter.IsEmpty || (v.Card != null && filter.Matches(v.Card));
             }
-            void To(List<MonsterView> side, bool enemySide)
+            void SwitchToDefense(List<MonsterView> side, bool enemySide)
             {
                 if (m.CountAll)
                 {
@@ -723,8 +723,8 @@ namespace ZalriLin.Bot
                 side[pick] = selected;
             }
 
-            if (opp) To(after.Enemy, true);
-            if (own) To(after.Bot, false);
+            if (opp) SwitchToDefense(after.Enemy, true);
+            if (own) SwitchToDefense(after.Bot, false);
             return stops;
         }
 
@@ -749,17 +749,17 @@ namespace ZalriLin.Bot
             }
             // Fewer than two levelled monsters, or none the effect can change, cannot form an Xyz
             // pair, so only the flat setup value is scored.
-            if (levels.Count < 2 || changed.Count == 0) { after.Bonus += 100f; return; }
+            if (levels.Count < 2 || changed.Count == 0) { after.Bonus += LevelChangeSetupValue; return; }
             int before = BestXyzAtk(levels, ranks);
-            int after1 = before;
+            int afterAtk = before;
             if (m.CountAll)
             {
                 var shifted = new List<int>(levels);
                 foreach (int i in changed) shifted[i] = ShiftedLevel(levels[i], m);
-                after1 = BestXyzAtk(shifted, ranks);
+                afterAtk = BestXyzAtk(shifted, ranks);
                 // Changing every matching monster can break a pair. The loss is half the ATK given
                 // up, capped at XyzEnableBonus.
-                if (after1 < before) { after.Bonus -= Math.Min(XyzEnableBonus, (before - after1) * 0.5f); return; }
+                if (afterAtk < before) { after.Bonus -= Math.Min(XyzEnableBonus, (before - afterAtk) * 0.5f); return; }
             }
             else
             {
@@ -769,14 +769,14 @@ namespace ZalriLin.Bot
                     var test = new List<int>(levels);
                     // A fixed level or a shift gives one result. Otherwise every rank in the extra
                     // deck is tried as the new level. Each trial changes one monster only.
-                    if (m.level.HasValue || m.amount != 0f) { test[i] = ShiftedLevel(levels[i], m); after1 = Math.Max(after1, BestXyzAtk(test, ranks)); continue; }
-                    foreach (int level in ranks.Keys) { test[i] = level; after1 = Math.Max(after1, BestXyzAtk(test, ranks)); }
+                    if (m.level.HasValue || m.amount != 0f) { test[i] = ShiftedLevel(levels[i], m); afterAtk = Math.Max(afterAtk, BestXyzAtk(test, ranks)); continue; }
+                    foreach (int level in ranks.Keys) { test[i] = level; afterAtk = Math.Max(afterAtk, BestXyzAtk(test, ranks)); }
                 }
             }
-            if (after1 <= before) { after.Bonus += LevelChangeSetupValue; return; }
+            if (afterAtk <= before) { after.Bonus += LevelChangeSetupValue; return; }
             // Making an Xyz available where none was scores the full cap. An upgrade scores half
             // the ATK gained, capped: 2500 to 3000 gives 250.
-            after.Bonus += before == 0 ? XyzEnableBonus : Math.Min(XyzEnableBonus, (after1 - before) * 0.5f);
+            after.Bonus += before == 0 ? XyzEnableBonus : Math.Min(XyzEnableBonus, (afterAtk - before) * 0.5f);
         }
 
         static int ShiftedLevel(int level, EffectModel m)

@@ -306,8 +306,8 @@ namespace ZalriLin.Bot
 
             Broadcast(PlayerEnterPacket(seats[0].SeatName, 0));
             Broadcast(PlayerEnterPacket(seats[1].SeatName, 1));
-            Broadcast(PlayerChangePacket(0, 9)); // ready
-            Broadcast(PlayerChangePacket(1, 9)); // ready
+            Broadcast(PlayerChangePacket(0, PlayerChange.ReadyState));
+            Broadcast(PlayerChangePacket(1, PlayerChange.ReadyState));
             DrainAll();
 
             // Must come before StartDuel, which reads seatOfPlayer to decide whose deck each
@@ -426,10 +426,10 @@ namespace ZalriLin.Bot
 
             // The start message: the receiving seat's side, the option byte, both life points, then
             // deck and extra counts for each player. The second seat gets the same bytes as side 1.
-            byte[] drawMsg = new byte[18];
+            byte[] startMsg = new byte[18];
             // The layout is 1 side byte, 1 option byte, 2 × 4 bytes of life points and 4 × 2 bytes
             // of counts: 18 bytes.
-            using (var w = new BinaryWriter(new MemoryStream(drawMsg)))
+            using (var w = new BinaryWriter(new MemoryStream(startMsg)))
             {
                 w.Write((byte)0);
                 w.Write((byte)(opt.DuelOptions >> 16));
@@ -441,11 +441,11 @@ namespace ZalriLin.Bot
                 w.Write((ushort)EngineApi.query_field_count(duel, 1, LOCATION_DECK));
                 w.Write((ushort)EngineApi.query_field_count(duel, 1, LOCATION_EXTRA));
             }
-            SendGameMsg(seatOfPlayer[0], 4, drawMsg);
+            SendGameMsg(seatOfPlayer[0], 4, startMsg);
             // GameMsgPacket copies the body, so changing byte 0 leaves the first seat's packet
             // untouched.
-            drawMsg[0] = 1;
-            SendGameMsg(seatOfPlayer[1], 4, drawMsg);
+            startMsg[0] = 1;
+            SendGameMsg(seatOfPlayer[1], 4, startMsg);
 
             // The first full field view is sent before any core message is processed.
             EngineApi.start_duel(duel, opt.DuelOptions);
@@ -480,7 +480,7 @@ namespace ZalriLin.Bot
                     // is processed.
                     int loserPlayer = playerOfSeat[surrenderSeat];
                     int winnerPlayer = 1 - loserPlayer;
-                    Broadcast(GameMsgPacket(5, new byte[] { (byte)winnerPlayer, 4 }));
+                    Broadcast(GameMsgPacket((int)GameMessage.Win, new byte[] { (byte)winnerPlayer, 4 }));
                     DrainAll();
                     outcome.Winner = winnerPlayer;
                     outcome.Reason = 4;
@@ -520,16 +520,16 @@ namespace ZalriLin.Bot
         /// </summary>
         private void TrackLifePoints(int id, byte[] buf, int bodyStart, int bodyEnd)
         {
-            if (id != 91 && id != 92 && id != 94 && id != 100) return;
+            if (id != (int)GameMessage.Damage && id != (int)GameMessage.Recover && id != (int)GameMessage.Lpupdate && id != (int)GameMessage.PayLpcost) return;
             // The body needs the player byte plus an i32.
             if (bodyEnd - bodyStart < 5) return;
             int player = buf[bodyStart];
             // A player byte other than 0 or 1 is ignored.
             if (player < 0 || player > 1) return;
             int value = BitConverter.ToInt32(buf, bodyStart + 1);
-            if (id == 91 || id == 100) outcome.Lp[player] -= value;
-            else if (id == 92) outcome.Lp[player] += value;
-            else outcome.Lp[player] = value; // 94 is absolute
+            if (id == (int)GameMessage.Damage || id == (int)GameMessage.PayLpcost) outcome.Lp[player] -= value;
+            else if (id == (int)GameMessage.Recover) outcome.Lp[player] += value;
+            else outcome.Lp[player] = value; // Lpupdate is absolute
             // Floored at 0: 8000 life points minus 9000 reads 0.
             if (outcome.Lp[player] < 0) outcome.Lp[player] = 0;
         }
@@ -591,7 +591,7 @@ namespace ZalriLin.Bot
 
                 switch (type)
                 {
-                    case 1:
+                    case (byte)GameMessage.Retry:
                         // The core rejected the answer it was given. The prompted seat still sees the
                         // message, then the duel ends with what was asked and answered.
                         string retryDetail = RetryDetail();
@@ -610,7 +610,7 @@ namespace ZalriLin.Bot
                         // throwing.
                         throw new Exception("MSG_RETRY (the core rejected a bot's answer): " + retryDetail);
 
-                    case 5:
+                    case (byte)GameMessage.Win:
                         // Taken before the seats see the end, while the core's board is as it
                         // finished.
                         SnapshotPosition();
@@ -653,16 +653,16 @@ namespace ZalriLin.Bot
                 return;
             }
 
-            if (id == 2 && msg.Length >= 2)
+            if (id == (int)GameMessage.Hint && msg.Length >= 2)
             {
                 int hint = msg[0];
                 if (hint == 4 || hint == 6 || hint == 7 || hint == 8 || hint == 9 || hint == 11)
                 {
                     // These hints go to the opponent of the player in msg[1]: msg[1] = 0 sends
                     // them to player 1.
-                    int onPlayer = 1 - (msg[1] & 1);
-                    SendGameMsg(seatOfPlayer[onPlayer], id, MessageScan.Blank(id, msg, info, onPlayer));
-                    DrainSeat(seatOfPlayer[onPlayer]);
+                    int recipient = 1 - (msg[1] & 1);
+                    SendGameMsg(seatOfPlayer[recipient], id, MessageScan.Blank(id, msg, info, recipient));
+                    DrainSeat(seatOfPlayer[recipient]);
                     return;
                 }
                 // Any other hint outside 10 and 21–24 is dropped and reaches neither seat.
@@ -695,7 +695,7 @@ namespace ZalriLin.Bot
                 // 0x00020005 prints Activate index 2.
                 int v = BitConverter.ToInt32(lastAnswer, 0);
                 sb.Append(" (int32 ").Append(v);
-                if (lastPromptId == 11)
+                if (lastPromptId == (int)GameMessage.SelectIdlecmd)
                     sb.Append(" = idle command ").Append(IdleCommandName(v & 0xFFFF)).Append(" index ").Append((v >> 16) & 0xFFFF);
                 sb.Append(')');
             }
@@ -832,14 +832,14 @@ namespace ZalriLin.Bot
                     // Once the source runs out, each remaining slot is written as an empty record
                     // of size 4.
                     if (off + 4 > src.Length) { w.Write(4); continue; }
-                    int compound = BitConverter.ToInt32(src, off);
+                    int size = BitConverter.ToInt32(src, off);
                     // A size of 4 is an empty slot. A size running past the end is also written
                     // empty, and the walk steps over 4 bytes.
-                    if (compound == 4 || off + compound > src.Length) { w.Write(4); off += 4; continue; }
+                    if (size == 4 || off + size > src.Length) { w.Write(4); off += 4; continue; }
 
                     // The position is read only when the record reaches byte 15; otherwise it is
                     // treated as 0.
-                    int position = compound > 15 ? src[off + 15] : 0;
+                    int position = size > 15 ? src[off + 15] : 0;
                     // The owner always sees its own cards. Any POS_FACEDOWN bit counts as
                     // face-down to the opponent.
                     if (viewer != player && (position & POS_FACEDOWN) != 0)
@@ -851,9 +851,9 @@ namespace ZalriLin.Bot
                     }
                     else
                     {
-                        w.Write(src, off, compound);
+                        w.Write(src, off, size);
                     }
-                    off += compound;
+                    off += size;
                 }
                 SendGameMsg(seatOfPlayer[viewer], 6, ms.ToArray());
             }

@@ -62,7 +62,7 @@ namespace ZalriLin.Bot
             // 1234567 * 16 + 2 = 19753074 falls back to card 1234567. An exact desc entry always
             // wins over the card entry.
             int card = desc >> 4;
-            return card != 0 && yesNo.TryGetValue(card, out b) ? (bool?)b : null;
+            return card != 0 && yesNo.TryGetValue(card, out b) ? b : null;
         }
     }
 
