@@ -543,14 +543,14 @@ namespace ZalriLin.Bot
                           .Replace("-", string.Empty).ToLowerInvariant();
             switch (key)
             {
-                case "spellcaster": return 0x2;
+                case "spellcaster": return (int)CardRace.SpellCaster;
                 case "wingedbeast":
-                case "windbeast": return 0x200;
+                case "windbeast": return (int)CardRace.WindBeast;
                 case "psychic":
-                case "psycho": return 0x100000;
-                case "beastwarrior": return 0x8000;
-                case "seaserpent": return 0x40000;
-                case "divinebeast": return 0x200000;
+                case "psycho": return (int)CardRace.Psycho;
+                case "beastwarrior": return (int)CardRace.BeastWarrior;
+                case "seaserpent": return (int)CardRace.SeaSerpent;
+                case "divinebeast": return (int)CardRace.DivineBeast;
                 // Any other name must equal a CardRace member name, ignoring case. A name that
                 // matches nothing gives 0, which silently removes the race requirement.
                 default:

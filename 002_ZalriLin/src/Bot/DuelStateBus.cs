@@ -75,7 +75,7 @@ namespace ZalriLin.Bot
             if (string.IsNullOrEmpty(seatKey))
                 return null;
             lock (gate)
-                return overrides.TryGetValue(seatKey, out InsightLevel level) ? level : (InsightLevel?)null;
+                return overrides.TryGetValue(seatKey, out InsightLevel level) ? level : null;
         }
 
         /// <summary>Registers a seat's deck file, possibly before its first packet.

@@ -104,10 +104,9 @@ namespace ZalriLin.Characters
             if (string.IsNullOrEmpty(path)) return string.Empty;
             // Order matters: trim, turn backslashes into slashes, then drop every leading slash.
             path = path.Trim().Replace('\\', '/').TrimStart('/');
-            const StringComparison comparison = StringComparison.OrdinalIgnoreCase;
 
             // Only one trailing ".ydk" is removed, in any letter case.
-            if (path.EndsWith(".ydk", comparison)) path = path.Substring(0, path.Length - 4);
+            if (path.EndsWith(".ydk", StringComparison.OrdinalIgnoreCase)) path = path.Substring(0, path.Length - 4);
             return path;
         }
     }
@@ -197,10 +196,10 @@ namespace ZalriLin.Characters
                         var value = JObject.Load(reader);
                         var brain = value["brain"];
                         var rulesets = value["rulesets"];
-                        var parsed = value["path"];
+                        var pathToken = value["path"];
                         return new DeckRef
                         {
-                            path = parsed == null || parsed.Type == JTokenType.Null ? null : ((JToken)parsed).Value<string>(),
+                            path = pathToken == null || pathToken.Type == JTokenType.Null ? null : pathToken.Value<string>(),
                             brain = brain != null && brain.Type != JTokenType.Null ? brain.ToObject<BrainConfig>(serializer) : null,
                             rulesets = rulesets != null && rulesets.Type == JTokenType.Array ? rulesets.ToObject<string[]>(serializer) ?? Array.Empty<string>() : Array.Empty<string>(),
                         };

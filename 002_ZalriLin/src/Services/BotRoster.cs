@@ -117,18 +117,18 @@ namespace ZalriLin.Services
         {
             // Quotes are removed because the name goes inside Name="..." and a quote would end the
             // value early. A null name falls back to the id.
-            var seat = (character.name ?? character.id).Replace("\"", string.Empty).Replace("'", string.Empty);
+            var seatName = (character.name ?? character.id).Replace("\"", string.Empty).Replace("'", string.Empty);
             // Clipped after the quotes are removed, so the limit counts the characters actually
             // sent.
-            seat = ClipName(seat, MaxWindBotName);
+            seatName = ClipName(seatName, MaxWindBotName);
             // An empty executor falls back to Lucky, the same as the BrainConfig default.
             var executor = string.IsNullOrEmpty(brain?.executor) ? "Lucky" : brain.executor;
             return new BotDef
             {
                 id = character.id,
                 characterId = character.id,
-                displayName = seat,
-                windBotCommand = "Name=\"" + seat + "\" Deck=" + executor,
+                displayName = seatName,
+                windBotCommand = "Name=\"" + seatName + "\" Deck=" + executor,
                 needsDeckFile = true,
             };
         }
