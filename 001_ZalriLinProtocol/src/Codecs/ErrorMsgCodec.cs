@@ -88,9 +88,9 @@ public sealed class DeckListCodec : IStocCodec<DeckList>
         var count = reader.ReadUInt16();
         // The limit is checked before Require, so the body check never exceeds 250 * 4 = 1000
         // bytes.
-        if (count > 250)
+        if (count > DeckList.MaxCards)
             throw new InvalidDataException(
-                $"STOC {Id}: {count} cards, at most {250}");
+                $"STOC {Id}: {count} cards, at most {DeckList.MaxCards}");
         StocCodecs.Require(reader, count * 4, Id);
 
         var codes = new int[count];
@@ -131,9 +131,9 @@ public sealed class TagPartnerCardsCodec : IStocCodec<TagPartnerCards>
         // The reserved byte is ignored; Write emits 0 there.
         _ = reader.ReadByte();
         var deck = reader.ReadUInt16();
-        if (deck > 250)
+        if (deck > TagPartnerCards.MaxDeckCards)
             throw new InvalidDataException(
-                $"STOC {Id}: {deck} deck cards, at most {250}");
+                $"STOC {Id}: {deck} deck cards, at most {TagPartnerCards.MaxDeckCards}");
         // At most (255 + 255 + 250) * 4 = 3040 bytes, so this product cannot overflow.
         StocCodecs.Require(reader, (hand + extra + deck) * 4, Id);
 

@@ -55,21 +55,21 @@ public sealed class AppearanceCodec : ICtosCodec<AppearanceState>
     {
         // Always exactly eight slots. A null or short Items array is padded with 0 and entries
         // past the eighth are dropped, so later fields never shift.
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < AppearanceState.ItemCount; i++)
             writer.Write(payload.Items is not null && i < payload.Items.Length ? payload.Items[i] : 0);
         // The widths 48, 64 and 48 must match Read and Size; changing one moves every field after
         // it.
-        UnicodeCodec.WriteFixed(writer, payload.DeckName, 48);
-        UnicodeCodec.WriteFixed(writer, payload.CharacterId, 64);
-        UnicodeCodec.WriteFixed(writer, payload.DeckGroup, 48);
+        UnicodeCodec.WriteFixed(writer, payload.DeckName, AppearanceState.DeckNameChars);
+        UnicodeCodec.WriteFixed(writer, payload.CharacterId, AppearanceState.CharacterIdChars);
+        UnicodeCodec.WriteFixed(writer, payload.DeckGroup, AppearanceState.DeckGroupChars);
     }
     public AppearanceState Read(System.IO.BinaryReader reader)
     {
-        var items = new int[8];
+        var items = new int[AppearanceState.ItemCount];
         for (int i = 0; i < items.Length; i++) items[i] = reader.ReadInt32();
-        var deckName = UnicodeCodec.ReadFixed(reader, 48);
-        var characterId = UnicodeCodec.ReadFixed(reader, 64);
-        var deckGroup = UnicodeCodec.ReadFixed(reader, 48);
+        var deckName = UnicodeCodec.ReadFixed(reader, AppearanceState.DeckNameChars);
+        var characterId = UnicodeCodec.ReadFixed(reader, AppearanceState.CharacterIdChars);
+        var deckGroup = UnicodeCodec.ReadFixed(reader, AppearanceState.DeckGroupChars);
         return new AppearanceState(items, deckName, characterId, deckGroup);
     }
 }
@@ -93,8 +93,8 @@ public sealed class DialogueCodec : ICtosCodec<DialogueLine>
         writer.Write(payload.Index);
         writer.Write(payload.CardCode);
         writer.Write(payload.TargetCode);
-        UnicodeCodec.WriteFixed(writer, payload.CorpusKey, 48);
-        UnicodeCodec.WriteFixed(writer, payload.EventKey, 48);
+        UnicodeCodec.WriteFixed(writer, payload.CorpusKey, DialogueLine.KeyChars);
+        UnicodeCodec.WriteFixed(writer, payload.EventKey, DialogueLine.KeyChars);
     }
     public DialogueLine Read(System.IO.BinaryReader reader)
     {
@@ -103,8 +103,8 @@ public sealed class DialogueCodec : ICtosCodec<DialogueLine>
         short index = reader.ReadInt16();
         uint card = reader.ReadUInt32();
         uint target = reader.ReadUInt32();
-        var corpus = UnicodeCodec.ReadFixed(reader, 48);
-        var eventKey = UnicodeCodec.ReadFixed(reader, 48);
+        var corpus = UnicodeCodec.ReadFixed(reader, DialogueLine.KeyChars);
+        var eventKey = UnicodeCodec.ReadFixed(reader, DialogueLine.KeyChars);
         return new DialogueLine(version, (flags & TargetFaceDownFlag) != 0, index, card, target, corpus, eventKey);
     }
 }
@@ -125,21 +125,21 @@ public sealed class SeatPlanCodec : ICtosCodec<SeatPlan>
         writer.Write(payload.SeatCount);
         // Always four kind bytes and four token slots whatever SeatCount says, so the message
         // stays 91 bytes. A non-null Tokens needs at least four entries or the index throws.
-        for (int slot = 0; slot < 4; slot++) writer.Write((byte)payload.Kind(slot));
-        for (int slot = 0; slot < 4; slot++) writer.Write(SeatIds.Fixed(payload.Tokens?[slot]));
+        for (int slot = 0; slot < SeatPlan.MaxSeats; slot++) writer.Write((byte)payload.Kind(slot));
+        for (int slot = 0; slot < SeatPlan.MaxSeats; slot++) writer.Write(SeatIds.Fixed(payload.Tokens?[slot]));
     }
     public SeatPlan Read(System.IO.BinaryReader reader)
     {
-        var restart = reader.ReadBytes(16);
+        var restart = reader.ReadBytes(SeatPlan.IdBytes);
         uint deadline = reader.ReadUInt32();
         ushort revision = reader.ReadUInt16();
         byte count = reader.ReadByte();
-        var kinds = new SeatPlanKind[4];
+        var kinds = new SeatPlanKind[SeatPlan.MaxSeats];
         // The byte is cast straight to the enum, so values with no named member pass through
         // unchecked.
-        for (int slot = 0; slot < 4; slot++) kinds[slot] = (SeatPlanKind)reader.ReadByte();
-        var tokens = new byte[4][];
-        for (int slot = 0; slot < 4; slot++) tokens[slot] = reader.ReadBytes(16);
+        for (int slot = 0; slot < SeatPlan.MaxSeats; slot++) kinds[slot] = (SeatPlanKind)reader.ReadByte();
+        var tokens = new byte[SeatPlan.MaxSeats][];
+        for (int slot = 0; slot < SeatPlan.MaxSeats; slot++) tokens[slot] = reader.ReadBytes(SeatPlan.IdBytes);
         return new SeatPlan(restart, deadline, revision, count, kinds, tokens);
     }
 }
@@ -161,9 +161,9 @@ public sealed class SeatRequestCodec : ICtosCodec<SeatRequest>
     public SeatRequest Read(System.IO.BinaryReader reader)
     {
         ushort proto = reader.ReadUInt16();
-        var restart = reader.ReadBytes(16);
+        var restart = reader.ReadBytes(SeatPlan.IdBytes);
         byte seat = reader.ReadByte();
-        var token = reader.ReadBytes(16);
+        var token = reader.ReadBytes(SeatPlan.IdBytes);
         return new SeatRequest(proto, restart, seat, token);
     }
 }
@@ -223,15 +223,15 @@ public sealed class ProfileCodec : ICtosCodec<ProfileState>
         writer.Write(payload.Version);
         // Keeps the text fields at offset 2. Read skips this byte without checking it.
         writer.Write((byte)0); // reserved
-        UnicodeCodec.WriteFixed(writer, payload.AvatarId, 32);
-        UnicodeCodec.WriteFixed(writer, payload.FrameId, 16);
+        UnicodeCodec.WriteFixed(writer, payload.AvatarId, ProfileState.AvatarIdChars);
+        UnicodeCodec.WriteFixed(writer, payload.FrameId, ProfileState.FrameIdChars);
     }
     public ProfileState Read(System.IO.BinaryReader reader)
     {
         byte version = reader.ReadByte();
         reader.ReadByte();
-        var avatar = UnicodeCodec.ReadFixed(reader, 32);
-        var frame = UnicodeCodec.ReadFixed(reader, 16);
+        var avatar = UnicodeCodec.ReadFixed(reader, ProfileState.AvatarIdChars);
+        var frame = UnicodeCodec.ReadFixed(reader, ProfileState.FrameIdChars);
         return new ProfileState(version, avatar, frame);
     }
 }
@@ -247,7 +247,7 @@ public sealed class AttackPreviewQueryCodec : ICtosCodec<AttackPreviewQuery>
     {
         // The count travels as one byte, so pairs past the 255th are dropped rather than letting
         // the count wrap.
-        int count = payload.Pairs.Length > 255 ? 255 : payload.Pairs.Length;
+        int count = payload.Pairs.Length > AttackPreviewQuery.MaxPairs ? AttackPreviewQuery.MaxPairs : payload.Pairs.Length;
         writer.Write(payload.Version);
         writer.Write((byte)count);
         for (int i = 0; i < count; i++) WritePair(writer, payload.Pairs[i]);
@@ -290,17 +290,17 @@ public sealed class RestartPrepareCodec : ICtosCodec<RestartPrepare>
         writer.Write(payload.SeatCount);
         // Always four token slots whatever SeatCount says. A non-null SeatTokens needs at least
         // four entries.
-        for (int slot = 0; slot < 4; slot++) writer.Write(SeatIds.Fixed(payload.SeatTokens?[slot]));
+        for (int slot = 0; slot < SeatPlan.MaxSeats; slot++) writer.Write(SeatIds.Fixed(payload.SeatTokens?[slot]));
         writer.Write(SeatIds.Fixed(payload.ObserverToken));
     }
     public RestartPrepare Read(System.IO.BinaryReader reader)
     {
-        var restart = reader.ReadBytes(16);
+        var restart = reader.ReadBytes(SeatPlan.IdBytes);
         uint timeout = reader.ReadUInt32();
         byte count = reader.ReadByte();
-        var tokens = new byte[4][];
-        for (int slot = 0; slot < 4; slot++) tokens[slot] = reader.ReadBytes(16);
-        var observer = reader.ReadBytes(16);
+        var tokens = new byte[SeatPlan.MaxSeats][];
+        for (int slot = 0; slot < SeatPlan.MaxSeats; slot++) tokens[slot] = reader.ReadBytes(SeatPlan.IdBytes);
+        var observer = reader.ReadBytes(SeatPlan.IdBytes);
         return new RestartPrepare(restart, timeout, count, tokens, observer);
     }
 }
@@ -313,7 +313,7 @@ public sealed class RestartAckCodec : ICtosCodec<RestartAck>
     public const int Size = 17;
     public CtosMessage Id => CtosMessage.RestartAck;
     public void Write(System.IO.BinaryWriter writer, RestartAck payload) { writer.Write(SeatIds.Fixed(payload.RestartId)); writer.Write((byte)payload.Phase); }
-    public RestartAck Read(System.IO.BinaryReader reader) => new(reader.ReadBytes(16), (RestartPhase)reader.ReadByte());
+    public RestartAck Read(System.IO.BinaryReader reader) => new(reader.ReadBytes(SeatPlan.IdBytes), (RestartPhase)reader.ReadByte());
 }
 
 public sealed class RestartControlCodec : ICtosCodec<RestartControl>
@@ -321,7 +321,7 @@ public sealed class RestartControlCodec : ICtosCodec<RestartControl>
     public const int Size = 17;
     public CtosMessage Id => CtosMessage.RestartControl;
     public void Write(System.IO.BinaryWriter writer, RestartControl payload) { writer.Write(SeatIds.Fixed(payload.RestartId)); writer.Write((byte)payload.Action); }
-    public RestartControl Read(System.IO.BinaryReader reader) => new(reader.ReadBytes(16), (RestartPhase)reader.ReadByte());
+    public RestartControl Read(System.IO.BinaryReader reader) => new(reader.ReadBytes(SeatPlan.IdBytes), (RestartPhase)reader.ReadByte());
 }
 
 public sealed class SeatResumeCodec : ICtosCodec<SeatResume>
@@ -332,7 +332,7 @@ public sealed class SeatResumeCodec : ICtosCodec<SeatResume>
     public const int Size = 18;
     public CtosMessage Id => CtosMessage.SeatResume;
     public void Write(System.IO.BinaryWriter writer, SeatResume payload) { writer.Write(SeatIds.Fixed(payload.RestartId)); writer.Write((byte)payload.Action); writer.Write(payload.Reason); }
-    public SeatResume Read(System.IO.BinaryReader reader) => new(reader.ReadBytes(16), (SeatResumeAction)reader.ReadByte(), reader.ReadByte());
+    public SeatResume Read(System.IO.BinaryReader reader) => new(reader.ReadBytes(SeatPlan.IdBytes), (SeatResumeAction)reader.ReadByte(), reader.ReadByte());
 }
 
 public sealed class RestartOpenCodec : ICtosCodec<RestartOpen>
@@ -340,7 +340,7 @@ public sealed class RestartOpenCodec : ICtosCodec<RestartOpen>
     public const int Size = 32;
     public CtosMessage Id => CtosMessage.RestartOpen;
     public void Write(System.IO.BinaryWriter writer, RestartOpen payload) { writer.Write(SeatIds.Fixed(payload.RestartId)); writer.Write(SeatIds.Fixed(payload.ObserverToken)); }
-    public RestartOpen Read(System.IO.BinaryReader reader) => new(reader.ReadBytes(16), reader.ReadBytes(16));
+    public RestartOpen Read(System.IO.BinaryReader reader) => new(reader.ReadBytes(SeatPlan.IdBytes), reader.ReadBytes(SeatPlan.IdBytes));
 }
 
 public sealed class RoomRestartingCodec : IStocCodec<Stamped<RoomRestarting>>
@@ -358,11 +358,11 @@ public sealed class RoomRestartingCodec : IStocCodec<Stamped<RoomRestarting>>
         StocCodecs.Require(reader, Size, Id);
         ushort seat = reader.ReadUInt16();
         var phase = (RestartPhase)reader.ReadByte();
-        var restart = reader.ReadBytes(16);
+        var restart = reader.ReadBytes(SeatPlan.IdBytes);
         // This target seat is one byte inside the payload and is separate from the u16 stamp read
         // above.
         byte target = reader.ReadByte();
-        var token = reader.ReadBytes(16);
+        var token = reader.ReadBytes(SeatPlan.IdBytes);
         // The u32 timeout is read inside the constructor call. Arguments evaluate left to right,
         // so it still comes after the token.
         return new Stamped<RoomRestarting>(seat, new RoomRestarting(phase, restart, target, token, reader.ReadUInt32()));
@@ -392,7 +392,7 @@ public sealed class RestartStatusCodec : IStocCodec<Stamped<RestartStatus>>
         StocCodecs.Require(reader, Size, Id);
         ushort seat = reader.ReadUInt16();
         var phase = (RestartPhase)reader.ReadByte();
-        var restart = reader.ReadBytes(16);
+        var restart = reader.ReadBytes(SeatPlan.IdBytes);
         byte acked = reader.ReadByte();
         byte expected = reader.ReadByte();
         // Any nonzero byte counts as complete, though Write only emits 0 or 1.
@@ -424,7 +424,7 @@ public sealed class SeatResumeResultCodec : IStocCodec<Stamped<SeatResumeResult>
     {
         StocCodecs.Require(reader, Size, Id);
         ushort seat = reader.ReadUInt16();
-        var restart = reader.ReadBytes(16);
+        var restart = reader.ReadBytes(SeatPlan.IdBytes);
         bool accepted = reader.ReadByte() != 0;
         byte selected = reader.ReadByte();
         // The reason byte is read as the last constructor argument, so it follows accepted and
@@ -453,7 +453,7 @@ public sealed class RestartOpenedCodec : IStocCodec<Stamped<RestartOpened>>
     {
         StocCodecs.Require(reader, Size, Id);
         ushort seat = reader.ReadUInt16();
-        var restart = reader.ReadBytes(16);
+        var restart = reader.ReadBytes(SeatPlan.IdBytes);
         return new Stamped<RestartOpened>(seat, new RestartOpened(restart, reader.ReadByte() != 0));
     }
     public void Write(System.IO.BinaryWriter writer, Stamped<RestartOpened> payload)
@@ -478,10 +478,10 @@ public sealed class MatchOverCodec : IStocCodec<Stamped<MatchOver>>
         ushort seat = reader.ReadUInt16();
         byte version = reader.ReadByte();
         byte count = reader.ReadByte();
-        var occupied = new bool[4];
+        var occupied = new bool[MatchOver.MaxSeats];
         // Always four occupancy flags, independent of the count byte. Any nonzero byte counts as
         // occupied.
-        for (int i = 0; i < 4; i++) occupied[i] = reader.ReadByte() != 0;
+        for (int i = 0; i < MatchOver.MaxSeats; i++) occupied[i] = reader.ReadByte() != 0;
         return new Stamped<MatchOver>(seat, new MatchOver(version, count, occupied));
     }
     public void Write(System.IO.BinaryWriter writer, Stamped<MatchOver> payload)
@@ -489,7 +489,7 @@ public sealed class MatchOverCodec : IStocCodec<Stamped<MatchOver>>
         writer.Write((ushort)payload.Seat);
         writer.Write(payload.Payload.Version);
         writer.Write(payload.Payload.SeatCount);
-        for (int i = 0; i < 4; i++) writer.Write((byte)(payload.Payload.Occupied(i) ? 1 : 0));
+        for (int i = 0; i < MatchOver.MaxSeats; i++) writer.Write((byte)(payload.Payload.Occupied(i) ? 1 : 0));
     }
 }
 
@@ -507,11 +507,11 @@ public sealed class SeatPlanStateCodec : IStocCodec<Stamped<SeatPlan>>
         if (remaining < Size)
             throw new System.IO.EndOfStreamException($"STOC {Id}: {remaining} bytes, expected {Size}");
         ushort seat = reader.ReadUInt16();
-        var restart = reader.ReadBytes(16);
+        var restart = reader.ReadBytes(SeatPlan.IdBytes);
         ushort revision = reader.ReadUInt16();
         byte count = reader.ReadByte();
-        var kinds = new SeatPlanKind[4];
-        for (int i = 0; i < 4; i++) kinds[i] = (SeatPlanKind)reader.ReadByte();
+        var kinds = new SeatPlanKind[SeatPlan.MaxSeats];
+        for (int i = 0; i < SeatPlan.MaxSeats; i++) kinds[i] = (SeatPlanKind)reader.ReadByte();
         // Deadline comes back as 0 and tokens as null, so a write and re-read loses DeadlineMs and
         // Tokens.
         return new Stamped<SeatPlan>(seat, new SeatPlan(restart, 0u, revision, count, kinds, null));
@@ -522,7 +522,7 @@ public sealed class SeatPlanStateCodec : IStocCodec<Stamped<SeatPlan>>
         writer.Write(SeatIds.Fixed(payload.Payload.RestartId));
         writer.Write(payload.Payload.Revision);
         writer.Write(payload.Payload.SeatCount);
-        for (int i = 0; i < 4; i++) writer.Write((byte)payload.Payload.Kind(i));
+        for (int i = 0; i < SeatPlan.MaxSeats; i++) writer.Write((byte)payload.Payload.Kind(i));
     }
 }
 
@@ -543,12 +543,12 @@ public sealed class AttackPreviewResultCodec : IStocCodec<AttackPreviewResult>
         int count = reader.ReadByte();
         // The whole entry block is required before the array is allocated. It is at most 255 x 28
         // = 7140 bytes, so count * 28 cannot overflow.
-        StocCodecs.Require(reader, count * 28, Id);
+        StocCodecs.Require(reader, count * AttackPreviewEntry.Size, Id);
         var entries = new AttackPreviewEntry[count];
         for (int i = 0; i < count; i++)
         {
             var pair = AttackPreviewQueryCodec.ReadPair(reader);
-            entries[i] = new AttackPreviewEntry(pair, reader.ReadBytes(24));
+            entries[i] = new AttackPreviewEntry(pair, reader.ReadBytes(AttackPreviewEntry.AnswerBytes));
         }
         return new AttackPreviewResult(version, entries);
     }
@@ -563,7 +563,7 @@ public sealed class AttackPreviewResultCodec : IStocCodec<AttackPreviewResult>
             AttackPreviewQueryCodec.WritePair(writer, payload.Entries[i].Pair);
             // Exactly 24 answer bytes go out per entry. A longer Answer is cut short; a shorter or
             // null one makes BinaryWriter.Write throw.
-            writer.Write(payload.Entries[i].Answer, 0, 24);
+            writer.Write(payload.Entries[i].Answer, 0, AttackPreviewEntry.AnswerBytes);
         }
     }
 }

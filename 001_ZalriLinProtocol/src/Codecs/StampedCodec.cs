@@ -23,7 +23,7 @@ public sealed class StampedCodec<T> : IStocCodec<Stamped<T>>
     {
         Id = id;
         _payload = payload;
-        Size = 2 + payloadSize;
+        Size = StampedCodec.SeatBytes + payloadSize;
     }
 
     public Stamped<T> Read(BinaryReader reader)

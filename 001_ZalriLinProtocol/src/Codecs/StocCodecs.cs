@@ -68,11 +68,11 @@ public static class StocCodecs
     /// 100.
     /// </summary>
     public static readonly StampedCodec<Capability> Capability =
-        new(StocMessage.Capability, LobbyCodecs.Capability, 6);
+        new(StocMessage.Capability, LobbyCodecs.Capability, CapabilityCodec.Size);
     public static readonly StampedCodec<AppearanceState> Appearance =
-        new(StocMessage.Appearance, LobbyCodecs.Appearance, 352);
+        new(StocMessage.Appearance, LobbyCodecs.Appearance, AppearanceCodec.Size);
     public static readonly StampedCodec<DialogueLine> Dialogue =
-        new(StocMessage.Dialogue, LobbyCodecs.Dialogue, 204);
+        new(StocMessage.Dialogue, LobbyCodecs.Dialogue, DialogueCodec.Size);
     public static readonly SetupPairsCodec SetupPairs = new();
     public static readonly SeatPlanStateCodec SeatPlan = new();
     public static readonly RoomRestartingCodec RoomRestarting = new();
@@ -80,12 +80,12 @@ public static class StocCodecs
     public static readonly SeatResumeResultCodec SeatResumeResult = new();
     public static readonly RestartOpenedCodec RestartOpened = new();
     public static readonly StampedCodec<SeatState> SeatState =
-        new(StocMessage.SeatState, LobbyCodecs.SeatState, 4);
+        new(StocMessage.SeatState, LobbyCodecs.SeatState, SeatStateCodec.Size);
     public static readonly MatchOverCodec MatchOver = new();
     public static readonly CoinTossCodec CoinToss = new();
     public static readonly DeckListCodec DeckList = new();
     public static readonly StampedCodec<ProfileState> Profile =
-        new(StocMessage.Profile, LobbyCodecs.Profile, 98);
+        new(StocMessage.Profile, LobbyCodecs.Profile, ProfileCodec.Size);
     public static readonly AttackPreviewResultCodec AttackPreview = new();
     public static readonly TagPartnerCardsCodec TagPartnerCards = new();
 }

@@ -13,7 +13,7 @@ namespace ZalriLin.Protocol.Codecs
     /// byte length in front of that token block.</summary>
     public sealed class SetupPairsCodec : IStocCodec<Stamped<IReadOnlyList<SetupPair>>>
     {
-        public const int ReplayFlag = 0x40000000;
+        public const int ReplayFlag = ReplayFlags.SetupPairs;
 
         public StocMessage Id => StocMessage.SetupPairs;
 
@@ -349,7 +349,7 @@ namespace ZalriLin.Engine
                     {
                         int q = b[pos++]; pos += q * 7;
                     }
-                    int k2 = b[pos++]; pos += k2 * 11;
+                    int activateCount = b[pos++]; pos += activateCount * 11;
                     pos += 3;
                     result.Prompt = true;
                     break;
@@ -382,8 +382,8 @@ namespace ZalriLin.Engine
                     result.Player = b[pos];
                     // The count is the second byte and is read without moving pos, because the
                     // fixed 11 bytes already cover it. Two entries take 11 + 2 * 14 = 39 bytes.
-                    int j2 = b[pos + 1];
-                    pos += 11 + j2 * 14;
+                    int chainCount = b[pos + 1];
+                    pos += 11 + chainCount * 14;
                     result.Prompt = true;
                     break;
                 case 18: // SELECT_PLACE
@@ -396,47 +396,47 @@ namespace ZalriLin.Engine
                 case 22: // SELECT_COUNTER
                     result.Player = b[pos];
                     pos += 1 + 1 + 2 + 1;
-                    int j3 = b[pos++];
-                    pos += j3 * 9;
+                    int counterCardCount = b[pos++];
+                    pos += counterCardCount * 9;
                     result.Prompt = true;
                     break;
                 case 23: // SELECT_SUM
                     // Here the player is the second byte, not the first.
                     result.Player = b[pos + 1];
                     pos += 1 + 1 + 4 + 1 + 1;
-                    int j4 = b[pos++]; pos += j4 * 11;
-                    int j5 = b[pos++]; pos += j5 * 11;
+                    int mustCount = b[pos++]; pos += mustCount * 11;
+                    int selectableCount = b[pos++]; pos += selectableCount * 11;
                     result.Prompt = true;
                     break;
                 case 21:
                 case 25: // SORT_CARD
                     result.Player = b[pos];
                     pos += 1;
-                    int j6 = b[pos++];
-                    pos += j6 * 7;
+                    int sortCount = b[pos++];
+                    pos += sortCount * 7;
                     result.Prompt = true;
                     break;
                 case 26:
                     result.Player = b[pos];
                     pos += 1 + 1 + 1 + 1 + 1;
-                    int j7 = b[pos++];
-                    pos += j7 * 8;
-                    int j8 = b[pos++];
-                    pos += j8 * 8;
+                    int selectCount = b[pos++];
+                    pos += selectCount * 8;
+                    int unselectCount = b[pos++];
+                    pos += unselectCount * 8;
                     result.Prompt = true;
                     break;
                 case 30:
                 case 42:
                     result.Player = b[pos];
                     pos += 1;
-                    int j9 = b[pos++];
-                    pos += j9 * 7;
+                    int topCardCount = b[pos++];
+                    pos += topCardCount * 7;
                     break;
                 case 31:
                     result.Player = b[pos];
                     pos += 1 + 1;
-                    int j10 = b[pos++];
-                    pos += j10 * 7;
+                    int confirmCount = b[pos++];
+                    pos += confirmCount * 7;
                     break;
                 case 32:
                 case 34:
@@ -449,13 +449,13 @@ namespace ZalriLin.Engine
                 case 90:
                     result.Player = b[pos];
                     pos += 1;
-                    int j11 = b[pos++];
-                    pos += j11 * 4;
+                    int codeCount = b[pos++];
+                    pos += codeCount * 4;
                     break;
                 case 36:
                     pos += 1;
-                    int j12 = b[pos++];
-                    pos += j12 * 8;
+                    int setCardCount = b[pos++];
+                    pos += setCardCount * 8;
                     break;
                 case 38:
                     result.Player = b[pos];
@@ -501,12 +501,12 @@ namespace ZalriLin.Engine
                 case 80:
                 case 81:
                     pos += 1;
-                    int j13 = b[pos++];
-                    pos += j13 * 4;
+                    int selectedCount = b[pos++];
+                    pos += selectedCount * 4;
                     break;
                 case 83:
-                    int j14 = b[pos++];
-                    pos += j14 * 4;
+                    int targetCount = b[pos++];
+                    pos += targetCount * 4;
                     break;
                 case 91:
                 case 92:
@@ -541,8 +541,8 @@ namespace ZalriLin.Engine
                 case 131:                                        /* player + count */
                     result.Player = b[pos];
                     pos += 1;
-                    int nc = b[pos++];
-                    pos += nc;
+                    int resultCount = b[pos++];
+                    pos += resultCount;
                     break;
                 case 132:
                     result.Player = b[pos];
@@ -562,8 +562,8 @@ namespace ZalriLin.Engine
                 case 143:
                     result.Player = b[pos];
                     pos += 1;
-                    int j15 = b[pos++];
-                    pos += j15 * 4;
+                    int announceCount = b[pos++];
+                    pos += announceCount * 4;
                     result.Prompt = true;
                     break;
                 case 160:
@@ -574,8 +574,8 @@ namespace ZalriLin.Engine
                 {
                     // A little-endian u16 length, then the text, then one more byte. A length of 5
                     // consumes 2 + 5 + 1 = 8 bytes.
-                    int n1 = b[pos] | (b[pos + 1] << 8);         /* length-prefixed */
-                    pos += 2 + n1 + 1;
+                    int textLength = b[pos] | (b[pos + 1] << 8);         /* length-prefixed */
+                    pos += 2 + textLength + 1;
                     break;
                 }
                 case 165:
@@ -597,7 +597,7 @@ namespace ZalriLin.Engine
                         pos += 6;
                     }
                     // After both players comes a count byte and 15 bytes per entry.
-                    int ni = b[pos++]; pos += ni * 15;
+                    int chainLinkCount = b[pos++]; pos += chainLinkCount * 15;
                     break;
                 case 221:
                     pos += 3;
@@ -697,9 +697,9 @@ namespace ZalriLin.Engine
                     }
                     // No recipient check: every recipient, the player in info included, gets the
                     // first four bytes zeroed.
-                    var copyDraw = (byte[])msg.Clone();
-                    copyDraw[0] = copyDraw[1] = copyDraw[2] = copyDraw[3] = 0;
-                    return copyDraw;
+                    var copySet = (byte[])msg.Clone();
+                    copySet[0] = copySet[1] = copySet[2] = copySet[3] = 0;
+                    return copySet;
                 }
                 default:
                     return msg;
