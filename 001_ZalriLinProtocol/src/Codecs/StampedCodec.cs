@@ -45,3 +45,11 @@ public sealed class StampedCodec<T> : IStocCodec<Stamped<T>>
         _payload.Write(writer, payload.Payload);
     }
 }
+
+/// <summary>
+/// The size of the seat prefix a stamped message carries.
+/// </summary>
+public static class StampedCodec
+{
+    public const int SeatBytes = 2;
+}

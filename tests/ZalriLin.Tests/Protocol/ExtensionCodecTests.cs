@@ -4,7 +4,7 @@ using ZalriLin.Protocol.Contracts;
 
 namespace ZalriLin.Tests.Protocol;
 
-/// <summary>The extension codecs of LegacyCodecs.cs: seat plan and seat requests, the restart
+/// <summary>The extension codecs of ExtensionCodecs.cs: seat plan and seat requests, the restart
 /// family, match over and attack preview.</summary>
 public class ExtensionCodecTests
 {

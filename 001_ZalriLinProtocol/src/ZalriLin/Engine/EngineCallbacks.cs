@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace ZalriLin.Engine;
@@ -100,3 +101,7 @@ public delegate uint MessageHandler(nint pduel, uint msg_type);
 /// <summary>Script-reader callback.</summary>
 [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 public unsafe delegate nint ScriptReader([MarshalAs(UnmanagedType.LPUTF8Str)] string script_name, int* len);
+
+/// <summary>Card-reader callback.</summary>
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+public delegate uint CardReader(uint code, IntPtr data);
