@@ -24,7 +24,7 @@
 
 #define ENGINE_VERSION "v1.4.1"
 
-/* Mirrors LocalCardData (002_ZalriLin/src/Bot/BotContracts.cs). */
+/* Mirrors LocalCardData (ZalriLin/src/Bot/BotContracts.cs). */
 typedef struct {
     int32_t code;
     int32_t alias;
