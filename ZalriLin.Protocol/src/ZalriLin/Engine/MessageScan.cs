@@ -329,7 +329,7 @@ namespace ZalriLin.Engine
                 {
                     // A little-endian u16 length, then the text, then one more byte. A length of 5
                     // consumes 2 + 5 + 1 = 8 bytes.
-                    int textLength = b[pos] | (b[pos + 1] << 8);         /* length-prefixed */
+                    int textLength = b[pos] | (b[pos + 1] << 8); /* length-prefixed */
                     pos += 2 + textLength + 1;
                     break;
                 }
